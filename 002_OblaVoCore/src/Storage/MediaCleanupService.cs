@@ -1,7 +1,4 @@
-using OblaVo.Core.CloudflareStorage;
 using OblaVo.Core.Models;
-using OblaVo.Core.Services;
-using OblaVo.Core.Vault;
 using Microsoft.Data.Sqlite;
 using System.Security.Cryptography;
 using System.Text.Json;

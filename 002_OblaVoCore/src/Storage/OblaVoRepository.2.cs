@@ -16,7 +16,7 @@ public sealed partial class OblaVoRepository
         // time MoveMediaToRecoveryAsync runs.
         await ValidateManualRemovalAsync(connection, null, request, cancellationToken).ConfigureAwait(false);
         var info = new FileInfo(path);
-        return new(path, info.Length);
+        return new(true, $"A cópia local {path} ({info.Length} bytes) pode ser movida para Recuperação.");
     }
 
     public async Task<ManualMediaRemovalResult> MoveMediaToRecoveryAsync(

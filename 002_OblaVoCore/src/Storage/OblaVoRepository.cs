@@ -5,8 +5,6 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using OblaVo.Core.Models;
-using OblaVo.Core.Services;
-using OblaVo.Core.Upload;
 using Microsoft.Data.Sqlite;
 
 namespace OblaVo.Core.Storage;
@@ -367,8 +365,8 @@ public sealed partial class OblaVoRepository
         command.Parameters.AddWithValue("@preparing", (int)UploadQueueState.Preparing);
         command.Parameters.AddWithValue("@pending", (int)UploadQueueState.Pending);
         command.Parameters.AddWithValue("@retry", (int)UploadQueueState.RetryScheduled);
-        command.Parameters.AddWithValue("@pendingDeletion", (int)UploadQueueDeletionState.Pending);
-        command.Parameters.AddWithValue("@failedDeletion", (int)UploadQueueDeletionState.Failed);
+        command.Parameters.AddWithValue("@pendingDeletion", (int)UploadDeletionState.Pending);
+        command.Parameters.AddWithValue("@failedDeletion", (int)UploadDeletionState.Failed);
         command.Parameters.AddWithValue("@image", (int)UploadMediaKind.Image);
         command.Parameters.AddWithValue("@video", (int)UploadMediaKind.Video);
         command.Parameters.AddWithValue("@allowUnconfiguredCloudQueue", allowUnconfiguredCloudQueue ? 1 : 0);
@@ -403,8 +401,8 @@ public sealed partial class OblaVoRepository
         deleteItems.Parameters.AddWithValue("@pending", (int)UploadQueueState.Pending);
         deleteItems.Parameters.AddWithValue("@retry", (int)UploadQueueState.RetryScheduled);
         deleteItems.Parameters.AddWithValue("@failed", (int)UploadQueueState.Failed);
-        deleteItems.Parameters.AddWithValue("@deletePending", (int)UploadQueueDeletionState.Pending);
-        deleteItems.Parameters.AddWithValue("@deleteFailed", (int)UploadQueueDeletionState.Failed);
+        deleteItems.Parameters.AddWithValue("@deletePending", (int)UploadDeletionState.Pending);
+        deleteItems.Parameters.AddWithValue("@deleteFailed", (int)UploadDeletionState.Failed);
         await deleteItems.ExecuteNonQueryAsync(cancellationToken).ConfigureAwait(false);
 
         await using var deleteEmptyJobs = connection.CreateCommand();
@@ -437,7 +435,7 @@ public sealed partial class OblaVoRepository
             """ + VerifiedPendingManualDeletionSql + """
             =1;
             """;
-        command.Parameters.AddWithValue("@notRequested", (int)UploadQueueDeletionState.NotRequested);
+        command.Parameters.AddWithValue("@notRequested", (int)UploadDeletionState.NotRequested);
         command.Parameters.AddWithValue("@now", FormatUtc(DateTimeOffset.UtcNow));
         command.Parameters.AddWithValue("@path", CreateCanonicalPathKey(CanonicalizeUploadPath(request.LocalPath)));
         command.Parameters.AddWithValue("@procedure", request.ProcedureId);
