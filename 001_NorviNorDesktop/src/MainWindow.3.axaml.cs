@@ -10,9 +10,6 @@ using Avalonia.Media.Imaging;
 using Avalonia.Platform;
 using Avalonia.Platform.Storage;
 using Avalonia.Styling;
-using NorviNor.Core.Models;
-using NorviNor.Core.Printing;
-using NorviNor.Core.Services;
 
 namespace NorviNor.Desktop;
 

@@ -20,6 +20,7 @@ public partial class MainWindow : Window
     public MainWindow()
     {
         InitializeComponent();
+        LigarModelosDasListas();
         ShellViewModel modelo = new();
         DataContext = modelo;
 
@@ -87,6 +88,24 @@ public partial class MainWindow : Window
                 DesenharQrDoWhatsApp();
             };
         }
+    }
+
+    /// <summary>Entrega a cada lista o modelo de item que mostra as propriedades dos seus itens.</summary>
+    private void LigarModelosDasListas()
+    {
+        ListaDeTelas.ItemTemplate = StatusItemTemplate;
+        ListaDoHistorico.ItemTemplate = DatedItemTemplate;
+        ListaDeCameras.ItemTemplate = TypedItemTemplate;
+        ListaDaGaleria.ItemTemplate = CaptionItemTemplate;
+        ListaPorTipo.ItemTemplate = TextItemTemplate;
+        ListaPorCrm.ItemTemplate = SecondTextItemTemplate;
+        ListaDaAgenda.ItemTemplate = TemplateLinhaComDetalhe;
+        ListaDeVideos.ItemTemplate = TemplateValor;
+        ListaParaJuntar.ItemTemplate = TemplateValorSecundario;
+        ListaDoWhatsApp.ItemTemplate = TemplateLinha;
+        ListaDaNuvem.ItemTemplate = TemplateLinhaQuebrada;
+        ListaDeEventos.ItemTemplate = TemplateLinhaComDescricao;
+        ListaDaLixeira.ItemTemplate = TemplateLinhaQuebradaSecundaria;
     }
 
     /// <summary>

@@ -14,6 +14,12 @@ public sealed record RelatorioMacResumo(string Periodo, int Exames, int Paciente
     public string Texto => Exames == 0 ? "Nenhum exame no período escolhido." : $"{Exames} exame(s) · {Pacientes} paciente(s) · {LaudosFinalizados} laudo(s) finalizado(s)";
 }
 
+/// <summary>Uma linha do ranking do relatorio: rotulo e quantidade de exames.</summary>
+public sealed record RankingMac(string Rotulo, int Quantidade)
+{
+    public string Texto => Rotulo + ": " + Quantidade + " exame(s)";
+}
+
 public sealed class RelatorioMacService
 {
     private readonly OblaVoRepository _repositorio;

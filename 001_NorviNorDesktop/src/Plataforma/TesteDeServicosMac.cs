@@ -47,9 +47,8 @@ public static class TesteDeServicosMac
             Directory.Delete(pasta, recursive: true);  // refaz o teste do zero, mas só nesta pasta isolada
         }
 
-        // Directories are not created here. The services below get a root that was just wiped and
-        // may not exist yet.
-        OblaVoPaths caminhos = OblaVoPaths.FromRoot(pasta, createDirectories: false);
+        // FromRoot creates the folders again under the root that was just wiped.
+        OblaVoPaths caminhos = OblaVoPaths.FromRoot(pasta);
 
         // Only this step goes through DadosDoAplicativo.PrepararAsync and the application's real
         // data folder. Configuration, schedule and WhatsApp use the freshly wiped test root, which
@@ -112,7 +111,7 @@ public static class TesteDeServicosMac
             "(11) 98888-7777",
             "Maria Aparecida Souza",
             "Ola Maria! Confirmando seu exame de endoscopia hoje as 09:00. Qualquer duvida responda por aqui.",
-            anexo: string.Empty).ConfigureAwait(false);
+            arquivo: string.Empty).ConfigureAwait(false);
         Console.WriteLine("whatsapp: mensagem " + m + " na fila em " + mensagens.Arquivo);
 
         var configuracoes = new ConfiguracoesMacService(caminhos);
@@ -634,9 +633,9 @@ public static class TesteDeServicosMac
         // unauthenticated relay on that port.
         var parametros = new ParametrosDeEmail(
             Servidor: servidor, Porta: porta, Usuario: string.Empty, Senha: string.Empty,
-            SslLigado: false, Remetente: "laudos@clinica-demo.example",
+            UsaTls: false, Remetente: "laudos@clinica-demo.example",
             Destinatario: destinatario, Assunto: "OblaVo - laudo de teste",
-            Texto: "Segue o laudo de teste gerado pela verificacao automatica do aplicativo.");
+            Mensagem: "Segue o laudo de teste gerado pela verificacao automatica do aplicativo.");
         ResultadoDoEmail resultado = await new EmailMacService()
             .EnviarAsync(parametros, [pdf]).ConfigureAwait(false);
         // Only the mail result decides the exit code. A PDF that failed to generate is just
@@ -725,6 +724,51 @@ public static class TesteDeServicosMac
             Console.WriteLine("FALHA captura: " + ex.Message);
             _falhas++;
         }
+    }
+
+    /// <summary>Prova do motor do WhatsApp: sobe o motor pelo <see cref="MotorDoWhatsApp"/>, le saude e
+    /// estado, pede a conexao e mostra o QR, envia um texto e le a missao, desconecta e desliga.</summary>
+    public static async Task<int> TestarMotorDoWhatsAppAsync()
+    {
+        Console.WriteLine("== Teste do motor do WhatsApp ==");
+        int falhasAntes = _falhas;
+        if (MotorDoWhatsApp.LocalizarMotor() is null)
+        {
+            Console.WriteLine("FALHA motor: oblavo-whatsapp-engine nao encontrado ao lado do aplicativo nem em ~/CodexMac/bin");
+            return 1;
+        }
+
+        try
+        {
+            await using var motor = new MotorDoWhatsApp(DadosDoAplicativo.Resolver());
+            ClienteDoMotorWhatsApp cliente = await motor.IniciarAsync().ConfigureAwait(false);
+            Informar(await cliente.RespondendoAsync().ConfigureAwait(false), "motor: /v1/health respondeu", motor.PastaDoMotor);
+
+            EstadoDoMotorWhatsApp estado = await cliente.LerEstadoAsync().ConfigureAwait(false);
+            Informar(estado.Estado != "unknown", "motor: estado lido", estado.Texto + " | versao " + estado.Versao);
+
+            await cliente.ConectarAsync().ConfigureAwait(false);
+            var (conectando, qr) = await cliente.LerEstadoComQrAsync().ConfigureAwait(false);
+            Informar(qr is not null || conectando.Estado == "connected", "motor: conexao pedida",
+                conectando.Texto + (qr is null ? string.Empty : " | QR " + qr.Tamanho + "x" + qr.Tamanho + ", vence em " + qr.ExpiraEmSegundos + " s"));
+
+            string missao = await motor.EnviarTextoAsync("5511988887777", "Mensagem de teste do motor.").ConfigureAwait(false);
+            MissaoDoWhatsApp? lida = string.IsNullOrEmpty(missao) ? null : await cliente.LerMissaoAsync(missao).ConfigureAwait(false);
+            Informar(lida is not null, "motor: texto enviado e missao lida",
+                lida is null ? "sem missao" : lida.Id + " " + lida.Estado + (string.IsNullOrEmpty(lida.Erro) ? string.Empty : " (" + lida.Erro + ")"));
+
+            EstadoDoMotorWhatsApp desconectado = await cliente.DesconectarAsync().ConfigureAwait(false);
+            Informar(desconectado.Estado != "connected", "motor: desconectado", desconectado.Texto);
+        }
+        catch (Exception ex) when (ex is ErroDoMotorWhatsApp or HttpRequestException or IOException or TaskCanceledException)
+        {
+            Informar(false, "motor: falha ao conversar com o motor", ex.Message);
+        }
+
+        Console.WriteLine(_falhas == falhasAntes
+            ? "== RESULTADO: motor do WhatsApp aprovado =="
+            : "== RESULTADO: motor do WhatsApp com falha ==");
+        return _falhas == falhasAntes ? 0 : 1;
     }
 
     private static async Task TestarPainelAsync()

@@ -117,7 +117,7 @@ public sealed class WhatsAppMacViewModel : INotifyPropertyChanged
                 var restaurado = await cofre.RestaurarAsync(cancellationToken).ConfigureAwait(true);
                 // This text is replaced a few lines below before any notification, so the restore
                 // result is never shown.
-                MotorStatus = restaurado.Texto;
+                MotorStatus = restaurado.Mensagem;
             }
 
             MotorStatus = "Motor no ar. Pedindo a conexao...";
@@ -190,7 +190,7 @@ public sealed class WhatsAppMacViewModel : INotifyPropertyChanged
         try
         {
             var resultado = await _cofre.ProtegerAsync(cancellationToken).ConfigureAwait(true);
-            MotorStatus = $"{resultado.Texto} O motor foi encerrado para poder guardar a sessao; " +
+            MotorStatus = $"{resultado.Mensagem} O motor foi encerrado para poder guardar a sessao; " +
                           "clique em “Conectar motor” de novo quando precisar.";
         }
         finally
