@@ -15,6 +15,9 @@ public sealed class AtualizadorMacService
     /// <summary>Manifesto de atualizacao publicado.</summary>
     public const string EnderecoDoManifesto = "https://updates.example/cloud/updates/oblavo-mac.json";
 
+    /// <summary>Variavel de ambiente que aponta o manifesto para outro endereco (por exemplo, um servidor local).</summary>
+    public const string VariavelDoManifesto = "OBLAVO_UPDATE_MANIFEST_URL";
+
     private static readonly HttpClient Cliente = new()
     {
         Timeout = TimeSpan.FromMinutes(15)
@@ -63,7 +66,8 @@ public sealed class AtualizadorMacService
     {
         try
         {
-            string conteudo = await Cliente.GetStringAsync(EnderecoDoManifesto, cancellationToken).ConfigureAwait(false);
+            string endereco = Environment.GetEnvironmentVariable(VariavelDoManifesto) is { Length: > 0 } configurado ? configurado : EnderecoDoManifesto;
+            string conteudo = await Cliente.GetStringAsync(endereco, cancellationToken).ConfigureAwait(false);
             var opcoes = new JsonSerializerOptions { PropertyNameCaseInsensitive = true };
             var dados = JsonSerializer.Deserialize<Dictionary<string, JsonElement>>(conteudo, opcoes);
             if (dados is null)
