@@ -2,6 +2,7 @@ using System.Diagnostics;
 using System.Runtime.CompilerServices;
 using Avalonia;
 using Avalonia.Headless;
+using Avalonia.Threading;
 using NorviNor.Desktop.ViewModels;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -29,9 +30,19 @@ public static class Ambiente
         Instalar("ffmpeg");
         Instalar(Path.Combine("whisper", "whisper-cli"));
         Instalar(Path.Combine("whisper", "models", "ggml-standin.bin"));
-        AppBuilder.Configure<App>().UseSkia().UseHeadless(new AvaloniaHeadlessPlatformOptions { UseHeadlessDrawing = false })
-            .SetupWithoutStarting();
+        using var pronto = new ManualResetEventSlim();
+        new Thread(() =>
+        {
+            AppBuilder.Configure<App>().UseSkia().UseHeadless(new AvaloniaHeadlessPlatformOptions { UseHeadlessDrawing = false })
+                .SetupWithoutStarting();
+            pronto.Set();
+            Dispatcher.UIThread.MainLoop(CancellationToken.None);
+        }) { IsBackground = true }.Start();
+        pronto.Wait();
     }
+
+    /// <summary>Runs a step on Avalonia's UI thread, as the window's handlers run.</summary>
+    public static Task NaInterfaceAsync(Func<Task> acao) => Dispatcher.UIThread.InvokeAsync(acao);
 
     public static void Instalar(string relativo)
     {

@@ -107,7 +107,7 @@ public class TelasTests
     }
 
     [Fact]
-    public async Task Galeria_anota_a_imagem_selecionada_e_grava_legenda_e_ordem()
+    public Task Galeria_anota_a_imagem_selecionada_e_grava_legenda_e_ordem() => Ambiente.NaInterfaceAsync(async () =>
     {
         var shell = new ShellViewModel();
         var id = await Ambiente.NovoExameAsync(shell, Ambiente.Nome("Galeria"));
@@ -136,7 +136,7 @@ public class TelasTests
         Assert.StartsWith("2 de 2", shell.GaleriaStatus);
         var imagens = await Repositorio().GetImagesAsync(id);
         Assert.Equal(("Antro", 3L), (imagens[^1].Legenda, imagens[^1].OrdemImpressao));
-    }
+    });
 
     [Fact]
     public async Task Editor_analisa_corta_junta_redimensiona_e_extrai_quadro()
