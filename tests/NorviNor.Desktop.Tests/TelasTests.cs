@@ -306,12 +306,22 @@ public class TelasTests
         var arquivo = Path.Combine(DadosDoAplicativo.Resolver().GetProcedureDirectory(id), Ambiente.Nome("foto").Replace(' ', '-') + ".jpg");
         Directory.CreateDirectory(Path.GetDirectoryName(arquivo)!);
         await File.WriteAllTextAsync(arquivo, "jpg");
-        await Repositorio().EnqueueUploadAsync(new UploadQueueEnqueueRequest
+        var repositorio = Repositorio();
+        await repositorio.EnqueueUploadAsync(new UploadQueueEnqueueRequest
         {
             JobIdempotencyKey = "teste-" + id, ProcedureId = id, MediaKind = UploadMediaKind.Image, LocalPath = arquivo
         });
+        var sha = Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(File.ReadAllBytes(arquivo)));
+        var enviado = await repositorio.EnqueueUploadAsync(new UploadQueueEnqueueRequest
+        {
+            JobIdempotencyKey = "enviado-" + id, ProcedureId = id, MediaKind = UploadMediaKind.Image, LocalPath = arquivo,
+            FileSizeBytes = 3, ContentSha256 = sha
+        });
+        var lease = (await repositorio.ClaimUploadBatchAsync("teste", 1)).Single(i => i.Id == enviado.Id).LeaseToken!;
+        await repositorio.CompleteUploadAsync(enviado.Id, lease, new UploadRemoteConfirmation { RemoteObjectId = "o", RemoteSizeBytes = 3, RemoteSha256 = sha });
         await shell.Nuvem.CarregarAsync();
-        Assert.Contains(shell.Nuvem.Itens, i => i.Arquivo == Path.GetFileName(arquivo) && i.Situacao == "aguardando");
+        Assert.Equal(new[] { "confirmado, aguardando remocao local", "aguardando" },
+            shell.Nuvem.Itens.Where(i => i.Arquivo == Path.GetFileName(arquivo)).Select(i => i.Situacao));
         Assert.Matches(@"^Na fila: [1-9]", shell.Nuvem.Resumo);
         Assert.EndsWith("item(ns) na fila (mais recentes primeiro).", shell.Nuvem.Status);
     }

@@ -143,17 +143,17 @@ public sealed class FilaDaNuvemMacService
     }
 
     /// <summary>
-    /// State 3 splits on confirmation. Any other unlisted value, negative ones included, falls to
-    /// the default branch, where exclusao of 2 or more reads as removed.
+    /// The numbers are OblaVo.Core's item states: 0 awaiting preparation, 1 pending, 2 uploading,
+    /// 3 retry, 4 succeeded (confirmed by the remote side), 5 failed. A confirmed item also tells
+    /// whether its local original was removed (exclusao of 2 or more).
     /// </summary>
     private static string Situacao(long estado, bool confirmado, long exclusao) => estado switch
     {
         0 => "aguardando",
-        1 => "preparando",
+        1 => "na fila",
         2 => "enviando",
-        3 when confirmado => "confirmado",
-        3 => "enviado",
-        4 => "falhou",
+        3 => "nova tentativa",
+        5 => "falhou",
         _ => "confirmado" + (exclusao >= 2 ? ", original removido" : ", aguardando remocao local")
     };
 
