@@ -274,20 +274,23 @@ public partial class MainWindow : Window
             return;
         }
 
+        // The patient is read before the save, which clears it for the next patient, so the audit
+        // records the name that was saved.
+        string paciente = modelo.NovoProcedimento.Paciente.Trim();
+
         // An id of zero or less means the exam was not created.
         long id = await modelo.NovoProcedimento.SalvarAsync();
 
         // Só registra e atualiza quando o exame foi de fato criado.
         if (id > 0)
         {
-            // The patient is read from the model after the save, so the audit records what was
-            // saved. The audit is written before IniciarAsync reloads the screens.
+            // The audit is written before IniciarAsync reloads the screens.
             await modelo.RegistrarAuditoriaAsync(
                 "clinico",
                 "exame_criado",
                 $"Exame {id} criado no acervo local.",
                 id,
-                modelo.NovoProcedimento.Paciente);
+                paciente);
 
             // A full reload, so that the new exam shows up on every screen that lists exams.
             await modelo.IniciarAsync();

@@ -1,7 +1,10 @@
 using System.Diagnostics;
 using System.Runtime.CompilerServices;
 using Avalonia;
+using Avalonia.Controls;
 using Avalonia.Headless;
+using Avalonia.Interactivity;
+using Avalonia.LogicalTree;
 using Avalonia.Threading;
 using NorviNor.Desktop.ViewModels;
 
@@ -43,6 +46,18 @@ public static class Ambiente
 
     /// <summary>Runs a step on Avalonia's UI thread, as the window's handlers run.</summary>
     public static Task NaInterfaceAsync(Func<Task> acao) => Dispatcher.UIThread.InvokeAsync(acao);
+
+    /// <summary>Clicks the window's button that shows this text, as the operator does.</summary>
+    public static void Clicar(Window janela, string texto) =>
+        janela.GetLogicalDescendants().OfType<Button>().Single(b => Equals(b.Content, texto)).RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+
+    /// <summary>The text box that follows this label on the window.</summary>
+    public static TextBox Caixa(Window janela, string rotulo)
+    {
+        var texto = janela.GetLogicalDescendants().OfType<TextBlock>().Single(t => t.Text == rotulo);
+        var painel = (Panel)texto.Parent!;
+        return (TextBox)painel.Children[painel.Children.IndexOf(texto) + 1];
+    }
 
     public static void Instalar(string relativo)
     {

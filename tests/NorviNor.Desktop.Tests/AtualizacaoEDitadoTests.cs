@@ -105,9 +105,11 @@ public class AtualizacaoEDitadoTests
     }
 
     [Fact]
-    public async Task Laudo_dita_pelo_microfone_e_insere_em_achados_e_conclusao()
+    public Task Laudo_dita_pelo_microfone_e_insere_em_achados_e_conclusao() => Ambiente.NaInterfaceAsync(async () =>
     {
-        var shell = new ShellViewModel { DitadoSegundos = "3" };
+        var janela = new MainWindow();
+        var shell = (ShellViewModel)janela.DataContext!;
+        shell.DitadoSegundos = "3";
         shell.InserirDitadoNoAchados();
         Assert.Equal("Nada para inserir: dite o texto primeiro.", shell.DitadoStatus);
 
@@ -122,12 +124,22 @@ public class AtualizacaoEDitadoTests
         }
         Assert.StartsWith("Audio gravado (3 s). Texto reconhecido", shell.DitadoStatus);
         Assert.Contains("three", shell.DitadoTexto);
-        shell.Laudo.Achados = "Esofago normal.";
-        shell.InserirDitadoNoAchados();
-        shell.InserirDitadoNaConclusao();
-        Assert.Equal("Esofago normal." + Environment.NewLine + shell.DitadoTexto, shell.Laudo.Achados);
-        Assert.Equal(shell.DitadoTexto, shell.Laudo.Conclusao);
-    }
+
+        await Ambiente.NovoExameAsync(shell, Ambiente.Nome("Ditado"));
+        await shell.CarregarLaudoAsync();
+        var achados = Ambiente.Caixa(janela, "Achados");
+        achados.Text = "Esofago normal.";
+        Ambiente.Clicar(janela, "Inserir em Achados");
+        Ambiente.Clicar(janela, "Inserir na Conclusao");
+        Assert.Equal("Esofago normal." + Environment.NewLine + shell.DitadoTexto, achados.Text);
+        Assert.Equal(shell.DitadoTexto, Ambiente.Caixa(janela, "Conclusao").Text);
+
+        achados.Text += " Sem lesoes.";
+        await shell.SalvarLaudoAsync();
+        var relido = new ShellViewModel();
+        await relido.CarregarLaudoAsync();
+        Assert.Equal("Esofago normal." + Environment.NewLine + shell.DitadoTexto + " Sem lesoes.", relido.Laudo.Achados);
+    });
 
     [Fact]
     public async Task Sem_whisper_e_sem_microfone_o_ditado_diz_que_esta_indisponivel()

@@ -317,9 +317,7 @@ namespace NorviNor.Desktop.ViewModels
             // New dictation is appended on its own line after the existing findings, with trailing
             // whitespace trimmed off. Empty findings are replaced outright.
             Laudo.Achados = string.IsNullOrWhiteSpace(Laudo.Achados) ? DitadoTexto : Laudo.Achados.TrimEnd() + Environment.NewLine + DitadoTexto;
-            // Only the Laudo property is raised, not the changed field. Bindings on Laudo.Achados
-            // refresh only if the view re-reads through Laudo.
-            OnPropertyChanged("Laudo");
+            RelerLaudo();
             DitadoStatus = "Texto inserido em Achados.";
             OnPropertyChanged("DitadoStatus");
         }
@@ -333,9 +331,20 @@ namespace NorviNor.Desktop.ViewModels
                 return;
             }
             Laudo.Conclusao = string.IsNullOrWhiteSpace(Laudo.Conclusao) ? DitadoTexto : Laudo.Conclusao.TrimEnd() + Environment.NewLine + DitadoTexto;
-            OnPropertyChanged("Laudo");
+            RelerLaudo();
             DitadoStatus = "Texto inserido na Conclusao.";
             OnPropertyChanged("DitadoStatus");
+        }
+
+        // LaudoMac raises nothing itself, and the view re-reads Laudo.Achados and Laudo.Conclusao
+        // only when Laudo is another object, so Laudo is raised once empty and then again.
+        private void RelerLaudo()
+        {
+            LaudoMac laudo = Laudo;
+            Laudo = null!;
+            OnPropertyChanged("Laudo");
+            Laudo = laudo;
+            OnPropertyChanged("Laudo");
         }
 
         public ProcedimentoImagem ImagemSelecionada
