@@ -13,7 +13,9 @@ public class MotorDoWhatsAppTests
     {
         var whatsApp = new ShellViewModel().WhatsApp;
         File.Delete(Path.Combine(PastaDaSessao, "session.json"));
-        await whatsApp.ConectarMotorAsync();
+        var conectando = whatsApp.ConectarMotorAsync();
+        await whatsApp.AtualizarMotorAsync(); // the window's 8-second refresh, while the engine starts
+        await conectando;
         Assert.StartsWith("Motor: Aguardando leitura do QR code", whatsApp.MotorStatus);
         var qr = whatsApp.QrAtual!;
         Assert.Equal(qr.Tamanho * qr.Tamanho, qr.Modulos.Length);

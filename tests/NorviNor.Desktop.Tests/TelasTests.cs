@@ -28,23 +28,33 @@ public class TelasTests
     }
 
     [Fact]
-    public async Task Novo_procedimento_exige_o_paciente_e_grava_o_exame()
+    public Task Novo_procedimento_exige_o_paciente_e_grava_o_exame() => Ambiente.NaInterfaceAsync(async () =>
     {
-        var shell = new ShellViewModel();
+        var janela = new MainWindow();
+        var shell = (ShellViewModel)janela.DataContext!;
         Assert.Equal(0, await Ambiente.NovoExameAsync(shell, "  "));
         Assert.Equal("O nome do paciente é obrigatório.", shell.NovoProcedimento.Status);
 
         var paciente = Ambiente.Nome("Novo");
-        var id = await Ambiente.NovoExameAsync(shell, paciente);
-        Assert.True(id > 0);
+        shell.NovoProcedimento.Paciente = paciente;
+        shell.NovoProcedimento.Telefone = "(11) 98888-7777";
+        Ambiente.Clicar(janela, "Salvar exame");
+        // The button's handler saves, writes the audit event, then reloads the screens (Dados).
+        for (var vez = 0; vez < 100 && shell.Dados == string.Empty; vez++)
+        {
+            await Task.Delay(100);
+        }
+        var id = long.Parse(shell.NovoProcedimento.Status.Split(' ')[1]);
         Assert.Equal(string.Empty, shell.NovoProcedimento.Paciente);
         var gravado = await Repositorio().GetProcedureAsync(id, false);
         Assert.Equal((paciente, "(11) 98888-7777"), (gravado!.Nome, gravado.Telefone));
-
         await shell.CarregarHistoricoAsync();
         Assert.Equal(id, shell.Historico[0].IdProcedimento);
         Assert.StartsWith(shell.Historico.Count + " exame(s)", shell.HistoricoResumo);
-    }
+
+        await shell.Auditoria.CarregarAsync();
+        Assert.Equal(paciente, shell.Auditoria.Eventos.Single(e => e.Descricao == $"Exame {id} criado no acervo local.").Paciente);
+    });
 
     [Fact]
     public async Task Captura_simulada_grava_foto_e_video_de_verdade()
@@ -155,16 +165,19 @@ public class TelasTests
         editor.Duracao = "1";
         editor.NomeDoArquivo = "corte";
         await editor.CortarAsync();
+        Assert.StartsWith("corte do video concluida: corte-", editor.Status);
         var corte = editor.Videos.Single(v => Path.GetFileName(v).StartsWith("corte-"));
         editor.Selecionado = corte;
         editor.AdicionarParaJuntar();
         editor.AdicionarParaJuntar();
         editor.NomeDoArquivo = "juncao";
         await editor.JuntarAsync();
+        Assert.StartsWith("juncao de videos concluida: juncao-", editor.Status);
         Assert.Contains(editor.Videos, v => Path.GetFileName(v).StartsWith("juncao-"));
         editor.Altura = "240";
         editor.NomeDoArquivo = "menor";
         await editor.RedimensionarAsync();
+        Assert.StartsWith("redimensionamento concluida: menor-", editor.Status);
         Assert.Contains(editor.Videos, v => v.EndsWith("-240p.mp4"));
         await editor.ExtrairQuadroAsync();
         Assert.Single(Directory.GetFiles(editor.PastaDeSaida, "menor-*.jpg"));
@@ -235,6 +248,13 @@ public class TelasTests
         await agenda.AvisarAsync();
         Assert.Equal("whatsapp", shell.Selecionada.Chave);
         Assert.Contains(shell.WhatsApp.Itens, m => m.Destinatario == paciente && m.Destino == "5511966665555");
+
+        var avisados = new List<string>();
+        agenda.PropertyChanged += (_, e) => { if (e.PropertyName == nameof(agenda.Status)) avisados.Add(agenda.Status); };
+        await agenda.CarregarTudoAsync();
+        Assert.StartsWith("Todos os agendamentos do computador", avisados[^1]);
+        await agenda.CarregarHojeAsync();
+        Assert.StartsWith("Agendamentos de " + DateTime.Today.ToString("dd/MM/yyyy"), avisados[^1]);
 
         agenda.Selecionado = compromisso;
         await agenda.ExcluirSelecionadoAsync();
@@ -319,7 +339,18 @@ public class TelasTests
         });
         var lease = (await repositorio.ClaimUploadBatchAsync("teste", 1)).Single(i => i.Id == enviado.Id).LeaseToken!;
         await repositorio.CompleteUploadAsync(enviado.Id, lease, new UploadRemoteConfirmation { RemoteObjectId = "o", RemoteSizeBytes = 3, RemoteSha256 = sha });
-        await shell.Nuvem.CarregarAsync();
+        var configuracoes = DadosDoAplicativo.Resolver().SettingsPath;
+        var salvas = File.Exists(configuracoes) ? await File.ReadAllTextAsync(configuracoes) : null;
+        await File.WriteAllTextAsync(configuracoes, "{\"Version\":99}");
+        try
+        {
+            await shell.Nuvem.CarregarAsync();
+        }
+        finally
+        {
+            if (salvas is null) File.Delete(configuracoes); else await File.WriteAllTextAsync(configuracoes, salvas);
+        }
+        Assert.StartsWith("Configuracao: nao consegui ler settings.json", shell.Nuvem.Configuracao);
         Assert.Equal(new[] { "confirmado, aguardando remocao local", "aguardando" },
             shell.Nuvem.Itens.Where(i => i.Arquivo == Path.GetFileName(arquivo)).Select(i => i.Situacao));
         Assert.Matches(@"^Na fila: [1-9]", shell.Nuvem.Resumo);

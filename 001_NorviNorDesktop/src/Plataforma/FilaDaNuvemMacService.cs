@@ -136,7 +136,7 @@ public sealed class FilaDaNuvemMacService
             return "Configuracao: " + string.Join(" | ", partes) + ".";
         }
         catch (Exception erro) when (
-            erro is IOException or InvalidOperationException or JsonException)
+            erro is IOException or InvalidOperationException or JsonException or InvalidDataException)
         {
             return "Configuracao: nao consegui ler settings.json (" + erro.Message + ").";
         }

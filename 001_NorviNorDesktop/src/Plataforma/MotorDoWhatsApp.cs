@@ -33,9 +33,10 @@ public sealed class MotorDoWhatsApp : IAsyncDisposable
     public string PastaDoMotor => _pastaDoMotor;
     /// <summary>
     /// A process that was started and has since exited counts as not running, so the next
-    /// IniciarAsync starts a new one.
+    /// IniciarAsync starts a new one. One still waiting for its handshake has no client yet and
+    /// does not count either, so the refresh leaves it to the IniciarAsync that started it.
     /// </summary>
-    public bool Rodando => _processo is { HasExited: false };
+    public bool Rodando => _cliente is not null && _processo is { HasExited: false };
 
     /// <summary>Procura o helper ao lado do app e, na fase de testes, na pasta nativa do usuário.</summary>
     public static string? LocalizarMotor()

@@ -89,10 +89,9 @@ public sealed class AgendaMacViewModel : INotifyPropertyChanged
     public async Task CarregarTudoAsync(CancellationToken cancellationToken = default)
     {
         IReadOnlyList<CompromissoMac> lista = await _servico.ListarTudoAsync(cancellationToken).ConfigureAwait(true);
-        // Trocar notifies Status before it is assigned below, and Status itself sends no notice,
-        // so the screen can keep showing the previous message.
         Trocar(lista);
         Status = $"Todos os agendamentos do computador ({Itens.Count}).";
+        OnPropertyChanged(nameof(Status));
     }
 
     /// <summary>Carrega os agendamentos de um período escolhido pelo atendente.</summary>
@@ -101,6 +100,7 @@ public sealed class AgendaMacViewModel : INotifyPropertyChanged
         IReadOnlyList<CompromissoMac> lista = await _servico.ListarAsync(de, ate, cancellationToken).ConfigureAwait(true);
         Trocar(lista);
         Status = $"Agendamentos de {de.ToString("dd/MM/yyyy", PtBr)} a {ate.ToString("dd/MM/yyyy", PtBr)}.";
+        OnPropertyChanged(nameof(Status));
     }
 
     /// <summary>Marca um horário usando os campos digitados na tela.</summary>

@@ -110,11 +110,11 @@ public sealed class EditorMacViewModel : INotifyPropertyChanged
         }
         var saida = CaminhoDeSaida(".mp4");
         // After a successful cut the list is reloaded so the new file shows up in the selection
-        // box; the status message is published before that reload.
+        // box; the status message is published after that reload, which would overwrite it.
         var resultado = await _editor.CortarAsync(entrada, Math.Max(0, inicio), duracao, saida, cancellationToken).ConfigureAwait(true);
+        await CarregarAsync(cancellationToken).ConfigureAwait(true);
         Status = resultado.Mensagem;
         Avisar(nameof(Status));
-        await CarregarAsync(cancellationToken).ConfigureAwait(true);
     }
 
     public async Task RedimensionarAsync(CancellationToken cancellationToken = default)
@@ -128,9 +128,9 @@ public sealed class EditorMacViewModel : INotifyPropertyChanged
         var altura = (int)LerNumero(Altura, 720);
         var saida = CaminhoDeSaida("-" + altura + "p.mp4");
         var resultado = await _editor.RedimensionarAsync(entrada, altura, saida, cancellationToken).ConfigureAwait(true);
+        await CarregarAsync(cancellationToken).ConfigureAwait(true);
         Status = resultado.Mensagem;
         Avisar(nameof(Status));
-        await CarregarAsync(cancellationToken).ConfigureAwait(true);
     }
 
     public async Task ExtrairQuadroAsync(CancellationToken cancellationToken = default)
@@ -182,9 +182,9 @@ public sealed class EditorMacViewModel : INotifyPropertyChanged
         // A snapshot of the queue is passed, so edits to ParaJuntar while the join runs do not
         // change what is joined.
         var resultado = await _editor.JuntarAsync(ParaJuntar.ToList(), saida, cancellationToken).ConfigureAwait(true);
+        await CarregarAsync(cancellationToken).ConfigureAwait(true);
         Status = resultado.Mensagem;
         Avisar(nameof(Status));
-        await CarregarAsync(cancellationToken).ConfigureAwait(true);
     }
 
     public async Task AbrirPastaDeSaidaAsync(CancellationToken cancellationToken = default)
