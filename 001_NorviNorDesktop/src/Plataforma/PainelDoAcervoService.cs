@@ -1,4 +1,3 @@
-using System.Globalization;
 using OblaVo.Core.Storage;
 using Microsoft.Data.Sqlite;
 
