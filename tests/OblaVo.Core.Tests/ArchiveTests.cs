@@ -27,6 +27,7 @@ public class ArchiveTests
 
         var videoPath = Path.Combine(archive.Paths.GetProcedureDirectory(first), "v.mp4");
         var videoId = await repo.GetOrCreateVideoByAbsolutePathAsync(new ProcedimentoVideo { IdProcedimento = first, Nome = videoPath });
+        Assert.Equal(videoId, await repo.GetOrCreateVideoByAbsolutePathAsync(new ProcedimentoVideo { IdProcedimento = first, Nome = videoPath }));
         Assert.Equal(videoId, await repo.CreateRecoveredVideoAsync(new ProcedimentoVideo { IdProcedimento = first, Nome = videoPath }, default));
         await Assert.ThrowsAsync<ArgumentException>(() =>
             repo.CreateRecoveredVideoAsync(new ProcedimentoVideo { IdProcedimento = first, Nome = videoPath + ".partial.mp4" }, default));

@@ -20,6 +20,15 @@ public class SettingsAndJournalTests
         await Assert.ThrowsAsync<InvalidDataException>(() => store.SaveAsync(new ApplicationSettings { Cloud = new CloudSettings { ApiEndpoint = new Uri("http://x") } }));
         await File.WriteAllTextAsync(store.SettingsPath, "{ not json");
         await Assert.ThrowsAsync<InvalidDataException>(() => store.LoadAsync());
+
+        // A data folder that cannot be created fails the save, and the store stays usable.
+        var root = Path.Combine(archive.Paths.RootDirectory, "blocked");
+        var blocked = new JsonSettingsStore(OblaVo.Core.Storage.OblaVoPaths.FromRoot(root));
+        Directory.Delete(root, true);
+        await File.WriteAllTextAsync(root, "a file where the folder should be");
+        await Assert.ThrowsAnyAsync<IOException>(() => blocked.SaveAsync(settings));
+        File.Delete(root);
+        await blocked.SaveAsync(settings).WaitAsync(TimeSpan.FromSeconds(10));
     }
 
     [Fact]

@@ -63,10 +63,12 @@ public sealed class JsonSettingsStore {
         // Validation runs before taking the gate, so out-of-range settings never reach disk and
         // never wait on a lock.
         Validate(settings);
-        await _gate.WaitAsync(cancellationToken).ConfigureAwait(false);
         var directory = Path.GetDirectoryName(SettingsPath)
             ?? throw new InvalidOperationException("O caminho das configurações não possui diretório.");
         Directory.CreateDirectory(directory);
+        // The gate is taken only here, right before the try that releases it, so a directory that
+        // cannot be created never leaves the permit held.
+        await _gate.WaitAsync(cancellationToken).ConfigureAwait(false);
 
         // The temporary name sits in the same directory so the move stays on one volume; the GUID
         // keeps concurrent writers from colliding, and the leading dot hides it on Unix.

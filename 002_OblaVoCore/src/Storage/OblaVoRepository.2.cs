@@ -370,6 +370,24 @@ RETURNING "IdProcedimentoVideo";
         // Only fully qualified paths are accepted here. A relative name throws before any row is
         // written.
         if (!Path.IsPathFullyQualified(video.Nome)) throw new ArgumentException("O caminho deve ser absoluto.");
+        ValidateProcedureReference(video.IdProcedimento);
+        await using (var connection = await _database.OpenConnectionAsync(cancellationToken).ConfigureAwait(false))
+        await using (var command = connection.CreateCommand())
+        {
+            // A row already stored for this procedure and path is returned instead of a second one.
+            command.CommandText = """
+SELECT "IdProcedimentoVideo" FROM "ProcedimentoVideo"
+WHERE "IdProcedimento" = @idProcedimento AND "Nome" = @nome
+ORDER BY "IdProcedimentoVideo" LIMIT 1;
+""";
+            command.Parameters.AddWithValue("@idProcedimento", video.IdProcedimento!.Value);
+            command.Parameters.AddWithValue("@nome", video.Nome);
+            if (await command.ExecuteScalarAsync(cancellationToken).ConfigureAwait(false) is long existingId)
+            {
+                video.IdProcedimentoVideo = existingId;
+                return existingId;
+            }
+        }
         return await CreateVideoAsync(video, cancellationToken).ConfigureAwait(false);
     }
 

@@ -50,7 +50,7 @@ public sealed class FileContaboUploadJournal
     /// </summary>
     private const int MaximumReceiptBytes = 64 * 1024;
     private readonly string _directory;
-    private readonly System.Collections.Concurrent.ConcurrentDictionary<string, SemaphoreSlim> _locks = new(StringComparer.Ordinal);
+    private readonly System.Collections.Concurrent.ConcurrentDictionary<string, SemaphoreSlim> _locks = new(StringComparer.OrdinalIgnoreCase);
 
     public FileContaboUploadJournal(string directory)
     {
@@ -67,8 +67,8 @@ public sealed class FileContaboUploadJournal
     public async Task<ContaboUploadReceipt?> ReadAsync(string idempotencyKey, CancellationToken cancellationToken)
     {
         ValidateKey(idempotencyKey);
-        // One semaphore per key serialises reads and writes of the same receipt, while different
-        // keys proceed in parallel.
+        // One semaphore per key, whatever its case (the file name is lower-cased), serialises reads
+        // and writes of the same receipt, while different keys proceed in parallel.
         var gate = _locks.GetOrAdd(idempotencyKey, static _ => new SemaphoreSlim(1, 1));
         await gate.WaitAsync(cancellationToken).ConfigureAwait(false);
         try { return ReadCore(idempotencyKey); }
