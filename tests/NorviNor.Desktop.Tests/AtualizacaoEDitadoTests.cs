@@ -53,7 +53,7 @@ public class AtualizacaoEDitadoTests
     });
 
     [Fact]
-    public async Task Download_com_sha256_diferente_e_descartado_e_servidor_fora_do_ar_e_informado()
+    public async Task Download_sem_sha256_ou_com_sha256_diferente_e_recusado_e_servidor_fora_do_ar_e_informado()
     {
         var instalador = Path.Combine(Ambiente.Raiz, "Outro-2.0.0.dmg");
         await File.WriteAllTextAsync(instalador, "instalador");
@@ -65,6 +65,8 @@ public class AtualizacaoEDitadoTests
             var (ok, mensagem, _) = await atualizador.BaixarAsync(manifesto with { Sha256 = new string('0', 64) });
             Assert.False(ok);
             Assert.Equal("O arquivo baixado NAO confere com o SHA-256 publicado e foi descartado.", mensagem);
+            var (semHash, mensagemSemHash, _) = await atualizador.BaixarAsync(manifesto with { Sha256 = string.Empty });
+            Assert.Equal((false, "O manifesto nao informa o SHA-256 do instalador."), (semHash, mensagemSemHash));
             Assert.False(File.Exists(Path.Combine(pasta, "Outro-2.0.0.dmg")));
         }
 
@@ -97,11 +99,15 @@ public class AtualizacaoEDitadoTests
     }
 
     [Fact]
-    public async Task Ditado_transcreve_um_arquivo_falado()
+    public async Task Ditado_transcreve_um_arquivo_falado_e_a_verificacao_reprova_o_silencio()
     {
         var (ok, mensagem, texto) = await new DitadoMacService().TranscreverAsync(Fala(), "pt");
         Assert.True(ok, mensagem);
         Assert.Contains("three", texto);
+
+        var silencio = Path.Combine(Ambiente.Raiz, "silencio.wav");
+        Ambiente.Executar("ffmpeg", "-loglevel", "error", "-y", "-f", "lavfi", "-i", "anullsrc=r=16000:cl=mono", "-t", "2", silencio);
+        Assert.Equal(1, await TesteDeServicosMac.TestarDitadoAsync(silencio));
     }
 
     [Fact]

@@ -30,6 +30,10 @@ public class MotorDoWhatsAppTests
         whatsApp.Texto = Ambiente.Nome("Pelo motor");
         await whatsApp.EnfileirarAsync();
         whatsApp.Selecionado = whatsApp.Itens.First();
+        whatsApp.Texto = "Outro texto";
+        await whatsApp.EnviarPeloMotorAsync();
+        Assert.Equal("na fila", whatsApp.Itens.First().Situacao);
+        whatsApp.Texto = string.Empty;
         await whatsApp.EnviarPeloMotorAsync();
         Assert.Contains("Situacao: sent delivered (100%)", whatsApp.MotorStatus);
         Assert.Equal("enviada pelo motor", whatsApp.Itens.First().Situacao);
@@ -56,6 +60,24 @@ public class MotorDoWhatsAppTests
         using var semToken = new ClienteDoMotorWhatsApp(new Uri("http://127.0.0.1:" + porta), "outro");
         Assert.False(await semToken.RespondendoAsync());
         Assert.Equal("unauthorized", (await Assert.ThrowsAsync<ErroDoMotorWhatsApp>(() => semToken.LerEstadoAsync())).Codigo);
+    }
+
+    [Fact]
+    public async Task Motor_cancelado_ao_subir_nao_fica_rodando_e_textos_do_mesmo_segundo_nao_se_sobrepoem()
+    {
+        var caminhos = OblaVo.Core.Storage.OblaVoPaths.FromRoot(Path.Combine(Ambiente.Raiz, Ambiente.Nome("motor")));
+        await using var motor = new MotorDoWhatsApp(caminhos);
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => motor.IniciarAsync(new CancellationToken(true)));
+        await motor.IniciarAsync();
+        Assert.Single(Directory.GetDirectories("/proc"), processo =>
+        {
+            try { return File.ReadAllText(Path.Combine(processo, "cmdline")).Contains(caminhos.RootDirectory); }
+            catch (IOException) { return false; }
+        });
+
+        await motor.EnviarTextoAsync("5511900000000", "primeiro");
+        await motor.EnviarTextoAsync("5511900000000", "segundo");
+        Assert.Equal(new[] { "primeiro", "segundo" }, Directory.GetFiles(Path.Combine(motor.PastaDoMotor, "saida")).Select(File.ReadAllText).Order());
     }
 
     [Fact]

@@ -139,6 +139,10 @@ public class TelasTests
         Assert.StartsWith("Imagem anotada gravada no exame " + id, shell.AnotacaoStatus);
         Assert.Equal(2, shell.Galeria.Count);
         Assert.NotEqual(File.ReadAllBytes(original), File.ReadAllBytes(shell.Galeria[1].Nome!));
+        var tela = new Avalonia.Controls.Canvas();
+        AnotacaoDeImagemMac.DesenharTraco(tela, new TracoDeAnotacao(FerramentaDeAnotacao.Retangulo, 0.6, 0.6, 0.2, 0.3, "azul", string.Empty), 100, 100);
+        var caixa = Assert.IsType<Avalonia.Controls.Shapes.Rectangle>(Assert.Single(tela.Children));
+        Assert.Equal((20d, 30d, 40d, 30d), (Avalonia.Controls.Canvas.GetLeft(caixa), Avalonia.Controls.Canvas.GetTop(caixa), caixa.Width, caixa.Height));
 
         shell.Galeria[0].Legenda = "Antro";
         shell.Galeria[0].OrdemImpressao = 3;
@@ -211,6 +215,10 @@ public class TelasTests
         await whatsApp.MarcarEnviadaAsync();
         Assert.Equal("enviada", whatsApp.Itens.Single(m => m.Id == mensagem.Id).Situacao);
         whatsApp.Selecionado = mensagem;
+        whatsApp.Texto = "Outro assunto";
+        await whatsApp.AbrirConversaAsync();
+        Assert.Equal("enviada", whatsApp.Itens.Single(m => m.Id == mensagem.Id).Situacao);
+        whatsApp.Texto = string.Empty;
         await whatsApp.AbrirConversaAsync();
         Assert.StartsWith("https://wa.me/5511977771234?text=", whatsApp.UltimoLink);
         Assert.Equal("aberta no WhatsApp", whatsApp.Itens.Single(m => m.Id == mensagem.Id).Situacao);

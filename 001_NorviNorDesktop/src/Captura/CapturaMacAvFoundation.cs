@@ -85,13 +85,21 @@ public sealed class CapturaMacAvFoundation : ICapturaDeVideo
         // The helper records for a fixed 5 seconds and this awaits it, so _gravando is true only
         // while the process runs and PararGravacaoAsync cannot cut it short.
         _gravando = true;
-        // Split on spaces into two arguments, "record" and "5", before the output path is
-        // appended.
-        var saida = await ExecutarAsync("record 5", caminhoDestino, cancellationToken).ConfigureAwait(false);
-        _gravando = false;
-        // Success is judged by the file's presence, not the helper's exit code; a file left from
-        // an earlier run also counts.
-        var ok = File.Exists(caminhoDestino);
+        // A file left at this path by an earlier run only counts if this run wrote it again.
+        var anterior = File.Exists(caminhoDestino) ? File.GetLastWriteTimeUtc(caminhoDestino) : (DateTime?)null;
+        string saida;
+        try
+        {
+            // Split on spaces into two arguments, "record" and "5", before the output path is
+            // appended.
+            saida = await ExecutarAsync("record 5", caminhoDestino, cancellationToken).ConfigureAwait(false);
+        }
+        finally
+        {
+            _gravando = false;
+        }
+        // Success is judged by the file's presence, not the helper's exit code.
+        var ok = File.Exists(caminhoDestino) && File.GetLastWriteTimeUtc(caminhoDestino) != anterior;
         return new EstadoDaCaptura(_camera, _previa, false,
             ok ? $"Video gravado em {caminhoDestino}" : ("A gravacao nao gerou arquivo. Retorno: " + saida.Trim()));
     }
@@ -118,6 +126,9 @@ public sealed class CapturaMacAvFoundation : ICapturaDeVideo
         if (caminhoSaida is not null) processo.ArgumentList.Add(caminhoSaida);
         using var execucao = Process.Start(processo);
         if (execucao is null) return "nao foi possivel executar o auxiliar de captura.";
+        // A cancelled request also stops the helper, so it does not keep running and holding the
+        // camera.
+        using var cancelamento = cancellationToken.Register(() => execucao.Kill(entireProcessTree: true));
         // stdout is read to the end before stderr; a helper that fills the stderr pipe first can
         // stall this read.
         var texto = await execucao.StandardOutput.ReadToEndAsync(cancellationToken).ConfigureAwait(false);

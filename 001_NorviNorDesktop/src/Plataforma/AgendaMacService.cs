@@ -15,6 +15,10 @@ public sealed class AgendaMacService
     };
 
     private readonly string _arquivo;
+    /// <summary>
+    /// Each public operation holds the one permit from load to write, so concurrent calls never
+    /// reload the list over a change or write it while another call changes it.
+    /// </summary>
     private readonly SemaphoreSlim _porta = new(1, 1);
     private List<CompromissoMac> _itens = [];
 
@@ -29,62 +33,102 @@ public sealed class AgendaMacService
     public async Task<IReadOnlyList<CompromissoMac>> ListarAsync(
         DateTime? de = null, DateTime? ate = null, CancellationToken cancellationToken = default)
     {
-        await CarregarSePrecisoAsync(cancellationToken).ConfigureAwait(false);
-        var inicio = (de ?? DateTime.Today).Date;
-        // The end bound is exclusive, one day after the last date, so a range from 3 to 5 covers
-        // 3, 4 and 5 whole; with no end date only the start day is listed.
-        var fim = (ate ?? inicio).Date.AddDays(1);
-        return _itens.Where(item => item.Quando >= inicio && item.Quando < fim)
-            .OrderBy(item => item.Quando).ToList();
+        await _porta.WaitAsync(cancellationToken).ConfigureAwait(false);
+        try
+        {
+            await CarregarSePrecisoAsync(cancellationToken).ConfigureAwait(false);
+            var inicio = (de ?? DateTime.Today).Date;
+            // The end bound is exclusive, one day after the last date, so a range from 3 to 5 covers
+            // 3, 4 and 5 whole; with no end date only the start day is listed.
+            var fim = (ate ?? inicio).Date.AddDays(1);
+            return _itens.Where(item => item.Quando >= inicio && item.Quando < fim)
+                .OrderBy(item => item.Quando).ToList();
+        }
+        finally
+        {
+            _porta.Release();
+        }
     }
 
     // Leitura da agenda completa, sem recorte de datas.
     public async Task<IReadOnlyList<CompromissoMac>> ListarTudoAsync(CancellationToken cancellationToken = default)
     {
-        await CarregarSePrecisoAsync(cancellationToken).ConfigureAwait(false);
-        return _itens.OrderBy(item => item.Quando).ToList();
+        await _porta.WaitAsync(cancellationToken).ConfigureAwait(false);
+        try
+        {
+            await CarregarSePrecisoAsync(cancellationToken).ConfigureAwait(false);
+            return _itens.OrderBy(item => item.Quando).ToList();
+        }
+        finally
+        {
+            _porta.Release();
+        }
     }
 
     public async Task<long> AgendarAsync(CompromissoMac compromisso, CancellationToken cancellationToken = default)
     {
         ArgumentNullException.ThrowIfNull(compromisso);
-        await CarregarSePrecisoAsync(cancellationToken).ConfigureAwait(false);
-        // A positive incoming Id is kept and replaces any item with that Id; otherwise the next Id
-        // is the largest plus one, starting at 1 on an empty list.
-        var id = compromisso.Id > 0 ? compromisso.Id : _itens.Count == 0 ? 1 : _itens.Max(item => item.Id) + 1;
-        var gravado = compromisso with { Id = id };
-        _itens.RemoveAll(item => item.Id == id);
-        _itens.Add(gravado);
-        await GravarAsync(cancellationToken).ConfigureAwait(false);
-        return id;
+        await _porta.WaitAsync(cancellationToken).ConfigureAwait(false);
+        try
+        {
+            await CarregarSePrecisoAsync(cancellationToken).ConfigureAwait(false);
+            // A positive incoming Id is kept and replaces any item with that Id; otherwise the next Id
+            // is the largest plus one, starting at 1 on an empty list.
+            var id = compromisso.Id > 0 ? compromisso.Id : _itens.Count == 0 ? 1 : _itens.Max(item => item.Id) + 1;
+            var gravado = compromisso with { Id = id };
+            _itens.RemoveAll(item => item.Id == id);
+            _itens.Add(gravado);
+            await GravarAsync(cancellationToken).ConfigureAwait(false);
+            return id;
+        }
+        finally
+        {
+            _porta.Release();
+        }
     }
 
     public async Task AlterarStatusAsync(long id, string status, CancellationToken cancellationToken = default)
     {
-        await CarregarSePrecisoAsync(cancellationToken).ConfigureAwait(false);
-        var indice = _itens.FindIndex(item => item.Id == id);
-        if (indice < 0)
+        await _porta.WaitAsync(cancellationToken).ConfigureAwait(false);
+        try
         {
-            // An unknown Id is ignored silently and nothing is written.
-            return;
-        }
+            await CarregarSePrecisoAsync(cancellationToken).ConfigureAwait(false);
+            var indice = _itens.FindIndex(item => item.Id == id);
+            if (indice < 0)
+            {
+                // An unknown Id is ignored silently and nothing is written.
+                return;
+            }
 
-        _itens[indice] = _itens[indice] with { Status = status };
-        await GravarAsync(cancellationToken).ConfigureAwait(false);
+            _itens[indice] = _itens[indice] with { Status = status };
+            await GravarAsync(cancellationToken).ConfigureAwait(false);
+        }
+        finally
+        {
+            _porta.Release();
+        }
     }
 
     public async Task<bool> ExcluirAsync(long id, CancellationToken cancellationToken = default)
     {
-        await CarregarSePrecisoAsync(cancellationToken).ConfigureAwait(false);
-        // Nothing is written when no item matched, so the return value tells the caller whether
-        // the file changed.
-        if (_itens.RemoveAll(item => item.Id == id) <= 0)
+        await _porta.WaitAsync(cancellationToken).ConfigureAwait(false);
+        try
         {
-            return false;
-        }
+            await CarregarSePrecisoAsync(cancellationToken).ConfigureAwait(false);
+            // Nothing is written when no item matched, so the return value tells the caller whether
+            // the file changed.
+            if (_itens.RemoveAll(item => item.Id == id) <= 0)
+            {
+                return false;
+            }
 
-        await GravarAsync(cancellationToken).ConfigureAwait(false);
-        return true;
+            await GravarAsync(cancellationToken).ConfigureAwait(false);
+            return true;
+        }
+        finally
+        {
+            _porta.Release();
+        }
     }
 
     public async Task<int> ContarDoDiaAsync(DateTime dia, CancellationToken cancellationToken = default)
@@ -95,7 +139,7 @@ public sealed class AgendaMacService
 
     /// <summary>
     /// The list is considered loaded only when it has items, so an empty agenda makes every call
-    /// check the file again.
+    /// check the file again. Runs under the gate taken by the public operation.
     /// </summary>
     private async Task CarregarSePrecisoAsync(CancellationToken cancellationToken)
     {
@@ -104,7 +148,6 @@ public sealed class AgendaMacService
             return;
         }
 
-        await _porta.WaitAsync(cancellationToken).ConfigureAwait(false);
         try
         {
             // A missing file means an empty agenda; it is created on the first write.
@@ -124,15 +167,11 @@ public sealed class AgendaMacService
             // replaces its contents.
             _itens = [];
         }
-        finally
-        {
-            _porta.Release();
-        }
     }
 
+    /// <summary>Runs under the gate taken by the public operation.</summary>
     private async Task GravarAsync(CancellationToken cancellationToken)
     {
-        await _porta.WaitAsync(cancellationToken).ConfigureAwait(false);
         // A unique temporary name lets CreateNew fail rather than overwrite a leftover file.
         var temporario = _arquivo + "." + Guid.NewGuid().ToString("N", CultureInfo.InvariantCulture) + ".tmp";
         try
@@ -161,8 +200,6 @@ public sealed class AgendaMacService
             {
                 File.Delete(temporario);
             }
-
-            _porta.Release();
         }
     }
 }

@@ -51,19 +51,20 @@ public static class AnotacaoDeImagemMac
         var y2 = traco.Y2 * altura;
         switch (traco.Ferramenta)
         {
-            // The two points are opposite corners of the bounding box, in any order; Min picks the
-            // top-left and Abs the size.
+            // For the circle and the rectangle the two points are opposite corners of the bounding
+            // box, in any order; Min picks the top-left and Abs the size.
             case FerramentaDeAnotacao.Circulo:
-                var elipse = new Avalonia.Controls.Shapes.Ellipse
-                {
-                    Width = Math.Abs(x2 - x1),
-                    Height = Math.Abs(y2 - y1),
-                    Stroke = pincel,
-                    StrokeThickness = espessura
-                };
-                Canvas.SetLeft(elipse, Math.Min(x1, x2));
-                Canvas.SetTop(elipse, Math.Min(y1, y2));
-                tela.Children.Add(elipse);
+            case FerramentaDeAnotacao.Retangulo:
+                Avalonia.Controls.Shapes.Shape forma = traco.Ferramenta == FerramentaDeAnotacao.Retangulo
+                    ? new Avalonia.Controls.Shapes.Rectangle()
+                    : new Avalonia.Controls.Shapes.Ellipse();
+                forma.Width = Math.Abs(x2 - x1);
+                forma.Height = Math.Abs(y2 - y1);
+                forma.Stroke = pincel;
+                forma.StrokeThickness = espessura;
+                Canvas.SetLeft(forma, Math.Min(x1, x2));
+                Canvas.SetTop(forma, Math.Min(y1, y2));
+                tela.Children.Add(forma);
                 break;
 
             case FerramentaDeAnotacao.Texto:
@@ -79,7 +80,7 @@ public static class AnotacaoDeImagemMac
                 tela.Children.Add(texto);
                 break;
 
-            // Rectangle and arrow both fall here, so a rectangle is drawn as an arrow.
+            // The arrow.
             default:
                 var linha = new Avalonia.Controls.Shapes.Line
                 {

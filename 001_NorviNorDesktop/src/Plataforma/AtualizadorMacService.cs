@@ -113,6 +113,12 @@ public sealed class AtualizadorMacService
             return (false, "O manifesto nao informa o endereco do instalador.", string.Empty);
         }
 
+        // Sem o SHA-256 publicado nao ha como conferir o instalador, entao nada e baixado.
+        if (string.IsNullOrWhiteSpace(manifesto.Sha256))
+        {
+            return (false, "O manifesto nao informa o SHA-256 do instalador.", string.Empty);
+        }
+
         try
         {
             Directory.CreateDirectory(_pastaDeDownload);

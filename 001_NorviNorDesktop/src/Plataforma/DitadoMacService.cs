@@ -163,8 +163,8 @@ public sealed class DitadoMacService
         string texto = (await File.ReadAllTextAsync(arquivoTexto, cancellationToken).ConfigureAwait(false)).Trim();
         // Only the transcript is removed; the recorded wav stays where it was written.
         File.Delete(arquivoTexto);
-        // Word count splits on single spaces only, so line breaks do not separate words.
-        return (true, "Texto reconhecido com " + texto.Split(' ', StringSplitOptions.RemoveEmptyEntries).Length + " palavra(s).", texto);
+        // Word count splits on any white space, so words on separate lines are counted apart.
+        return (true, "Texto reconhecido com " + texto.Split((char[]?)null, StringSplitOptions.RemoveEmptyEntries).Length + " palavra(s).", texto);
     }
 
     /// <summary>Grava os segundos indicados e ja devolve o texto reconhecido.</summary>

@@ -36,7 +36,7 @@ public static class LaudoDocumentoMac
     /// </summary>
     public static List<string> MontarLinhas(string titulo, Procedimento? exame, LaudoMac laudo, string profissional, string registro)
     {
-        var linhas = new List<string> { string.IsNullOrWhiteSpace(titulo) ? "OBLAVO — DOCUMENTO DO PROCEDIMENTO" : titulo.Trim(), string.Empty };
+        var linhas = new List<string> { string.IsNullOrWhiteSpace(titulo) ? "OBLAVO - DOCUMENTO DO PROCEDIMENTO" : titulo.Trim(), string.Empty };
         if (exame is not null)
         {
             linhas.Add("Paciente: " + (exame.Nome ?? string.Empty));

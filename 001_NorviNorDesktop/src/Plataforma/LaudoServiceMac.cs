@@ -58,6 +58,9 @@ public sealed class LaudoServiceMac
         }
         catch (Exception ex) when (ex is SqlException or InvalidOperationException or IOException)
         {
+            // A report that could not be read is not an empty one: handing back a blank report
+            // would let the next save overwrite the stored one.
+            throw new InvalidOperationException("Nao consegui ler o laudo do exame " + idProcedimento + ": " + ex.Message, ex);
         }
 
         return laudo;

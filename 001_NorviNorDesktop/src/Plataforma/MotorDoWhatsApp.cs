@@ -72,6 +72,10 @@ public sealed class MotorDoWhatsApp : IAsyncDisposable
         // --log-file.
         Directory.CreateDirectory(Path.GetDirectoryName(_arquivoDeLog)!);
 
+        // A helper left running by a start that timed out or was cancelled is stopped first, so
+        // only one runs and its handshake below is the new one's.
+        await DisposeAsync().ConfigureAwait(false);
+
         // Um handshake antigo aponta para uma porta que já foi fechada e só atrasaria o polling.
         if (File.Exists(_arquivoDeInformacao))
         {
@@ -176,11 +180,12 @@ public sealed class MotorDoWhatsApp : IAsyncDisposable
 
         var pasta = Path.Combine(_pastaDoMotor, "saida");
         Directory.CreateDirectory(pasta);
-        // The name has one-second resolution, so two texts sent within the same second write the
-        // same file and the later text overwrites the earlier one.
+        // The time has one-second resolution, so a unique suffix keeps two texts sent within the
+        // same second in files of their own.
         var arquivo = Path.Combine(
             pasta,
-            "mensagem-" + DateTime.Now.ToString("yyyyMMdd-HHmmss", CultureInfo.InvariantCulture) + ".txt");
+            "mensagem-" + DateTime.Now.ToString("yyyyMMdd-HHmmss", CultureInfo.InvariantCulture) + "-"
+            + Guid.NewGuid().ToString("N", CultureInfo.InvariantCulture) + ".txt");
         // UTF-8 is written without a BOM; a null text becomes an empty file rather than an error.
         await File.WriteAllTextAsync(arquivo, texto ?? string.Empty, new UTF8Encoding(false), cancellationToken)
             .ConfigureAwait(false);

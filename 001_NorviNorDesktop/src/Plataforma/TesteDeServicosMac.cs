@@ -404,7 +404,7 @@ public static class TesteDeServicosMac
     public static async Task<int> TestarNuvemEAuditoriaAsync()
     {
         Console.WriteLine("== Teste das telas Envio para a nuvem e Auditoria e Lixeira ==");
-        int falhas = 0;
+        int falhasAntes = _falhas;
         OblaVoPaths caminhos = DadosDoAplicativo.Resolver();
 
         // --- Envio para a nuvem: fila real + configuração do Object Storage, sem enviar.
@@ -465,8 +465,8 @@ public static class TesteDeServicosMac
         Informar(true, "auditoria: trilha e lixeira lidas do banco",
             eventos.Count + " evento(s), " + lixeira.Count + " na lixeira");
 
-        // The local counter is not changed by the Informar calls above, which update the shared
-        // static counter instead.
+        // The failures are the ones the Informar calls above added to the shared counter.
+        int falhas = _falhas - falhasAntes;
         Console.WriteLine(falhas == 0
             ? "== RESULTADO: nuvem e auditoria aprovadas =="
             : "== RESULTADO: com " + falhas + " falha(s) ==");
@@ -491,7 +491,8 @@ public static class TesteDeServicosMac
             .TranscreverAsync(caminhoAudio, "pt").ConfigureAwait(false);
         // Passing needs both success and non-empty text. An empty transcript counts as a failure
         // even when the call reports success.
-        Informar(okT && textoT.Length > 0, "ditado: transcricao pelo aplicativo", infoT);
+        bool aprovado = okT && textoT.Length > 0;
+        Informar(aprovado, "ditado: transcricao pelo aplicativo", infoT);
         Console.WriteLine("texto reconhecido: " + textoT);
 
         // 2) gravação do microfone (curta)
@@ -500,8 +501,8 @@ public static class TesteDeServicosMac
             .GravarAsync(2, caminhoWav, ":0").ConfigureAwait(false);
         Console.WriteLine("informacao gravacao do microfone: " + infoG);
 
-        Console.WriteLine(okT ? "== RESULTADO: ditado aprovado ==" : "== RESULTADO: ditado com falha ==");
-        return okT ? 0 : 1;
+        Console.WriteLine(aprovado ? "== RESULTADO: ditado aprovado ==" : "== RESULTADO: ditado com falha ==");
+        return aprovado ? 0 : 1;
     }
 
     /// <summary>Prova da anotação de imagem do OblaVo na versão Mac: gera uma imagem de teste com o
@@ -566,6 +567,10 @@ public static class TesteDeServicosMac
                 || !bytesOrigem.AsSpan().SequenceEqual(bytesAnotada));
             Informar(diferente, "anotacao: o arquivo gravado tem o desenho (diferente do original)",
                 bytesAnotada.Length + " bytes no arquivo anotado");
+            if (!diferente)
+            {
+                falhas++;
+            }
             Console.WriteLine("arquivo de prova: " + destino);
         }
         else

@@ -653,7 +653,15 @@ namespace NorviNor.Desktop.ViewModels
             }
             // Laudo is replaced as a whole object, so the Laudo property is raised for bindings to
             // re-read every field.
-            Laudo = await _laudoService.ObterAsync(exame.IdProcedimento, cancellationToken).ConfigureAwait(true);
+            try
+            {
+                Laudo = await _laudoService.ObterAsync(exame.IdProcedimento, cancellationToken).ConfigureAwait(true);
+            }
+            catch (InvalidOperationException ex)
+            {
+                LaudoStatus = ex.Message;
+                return;
+            }
             OnPropertyChanged("Laudo");
             // Id greater than 0 means a saved report already exists for this exam. Otherwise a new
             // draft was created.
@@ -711,9 +719,8 @@ namespace NorviNor.Desktop.ViewModels
             }
             catch (Exception ex) when (ex is IOException || ex is InvalidOperationException || ex is SqliteException)
             {
-                // On a read error, the partial list is still returned, so the PDF is built with
-                // whatever images were read.
-                LaudoStatus = "Nao consegui ler as imagens do exame: " + ex.Message;
+                // On a read error no PDF is built without the exam's images: the caller reports it.
+                throw new InvalidOperationException("Nao consegui ler as imagens do exame: " + ex.Message, ex);
             }
             return imagens;
         }
@@ -866,7 +873,7 @@ namespace NorviNor.Desktop.ViewModels
                 if (MostrarNuvem) { await Nuvem.CarregarAsync(cancellationToken).ConfigureAwait(true); return; }
                 if (MostrarAuditoria) { await Auditoria.CarregarAsync(cancellationToken).ConfigureAwait(true); }
             }
-            catch (Exception ex) when (ex is IOException || ex is InvalidOperationException || ex is UnauthorizedAccessException)
+            catch (Exception ex) when (ex is IOException || ex is InvalidOperationException || ex is UnauthorizedAccessException || ex is SqliteException)
             {
                 Dados = "Falha ao abrir a tela: " + ex.Message;
             }
@@ -979,8 +986,9 @@ namespace NorviNor.Desktop.ViewModels
                 LaudoStatus = "Informe o destinatario padrao do laudo na tela de Configuracoes.";
                 return LaudoStatus;
             }
-            // If no PDF exists, the message is still sent, just with no attachment.
-            string[] anexos = File.Exists(caminho) ? new string[] { caminho } : Array.Empty<string>();
+            // Without the PDF nothing is sent; the status keeps the reason it was not generated.
+            if (!File.Exists(caminho)) { return LaudoStatus; }
+            string[] anexos = new string[] { caminho };
             ResultadoDoEmail resultado = await new EmailMacService().EnviarAsync(parametros, anexos, EmailMacService.MensagemDoLaudo(null, Laudo.IdProcedimento), null, null, cancellationToken).ConfigureAwait(true);
             LaudoStatus = resultado.Ok
                 ? "Laudo do exame " + Laudo.IdProcedimento.ToString() + " enviado para " + resultado.Para + "."

@@ -253,9 +253,11 @@ public sealed class WhatsAppMacViewModel : INotifyPropertyChanged
                               (string.IsNullOrWhiteSpace(situacao.Erro) ? string.Empty : $" | {situacao.Erro}");
             }
 
-            // The selected message is marked only after the engine returned a mission id, and the
-            // list is reloaded to show the new state.
-            if (Selecionado is not null)
+            // The selected message is marked only after the engine returned a mission id, and only
+            // when it is the message sent (typed phone and text may be another one); the list is
+            // reloaded to show the new state.
+            if (Selecionado is not null && texto == Selecionado.Texto
+                && WhatsAppMacService.NormalizarTelefone(destino) == WhatsAppMacService.NormalizarTelefone(Selecionado.Destino))
             {
                 await _servico.MarcarSituacaoAsync(Selecionado.Id, "enviada pelo motor", cancellationToken).ConfigureAwait(true);
                 await CarregarAsync(cancellationToken).ConfigureAwait(true);
@@ -371,9 +373,10 @@ public sealed class WhatsAppMacViewModel : INotifyPropertyChanged
         UltimoLink = link;
         var abriu = await MacSistema.AbrirUrlAsync(link, cancellationToken).ConfigureAwait(true);
 
-        // The selected message is marked as opened even when opening the URL failed; the status
-        // below tells the two cases apart.
-        if (Selecionado is not null)
+        // The selected message is marked as opened when the link is its own, even when opening the
+        // URL failed; the status below tells the two cases apart.
+        if (Selecionado is not null && texto == Selecionado.Texto
+            && WhatsAppMacService.NormalizarTelefone(destino) == WhatsAppMacService.NormalizarTelefone(Selecionado.Destino))
         {
             await _servico.MarcarSituacaoAsync(Selecionado.Id, "aberta no WhatsApp", cancellationToken).ConfigureAwait(true);
             // The selection is cleared so the next click uses only the typed fields.
