@@ -1,5 +1,4 @@
 using System.Text.Json;
-using OblaVo.Core.Models;
 using OblaVo.Core.Storage;
 
 namespace OblaVo.Core.Settings;

@@ -1,5 +1,3 @@
-using OblaVo.Core;
-
 namespace OblaVo.Core.Storage;
 
 public sealed class LegacyImportReport

@@ -1,7 +1,4 @@
 using OblaVo.Core.Models;
-using Microsoft.Data.Sqlite;
-using System.Security.Cryptography;
-using System.Text.Json;
 
 namespace OblaVo.Core.Storage;
 

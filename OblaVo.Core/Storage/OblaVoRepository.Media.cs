@@ -1,4 +1,3 @@
-using System.Data.Common;
 using System.Globalization;
 using OblaVo.Core.Models;
 using Microsoft.Data.Sqlite;

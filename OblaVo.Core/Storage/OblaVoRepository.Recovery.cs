@@ -1,7 +1,5 @@
 using System.Globalization;
-using System.Runtime.ExceptionServices;
 using OblaVo.Core.Models;
-using Microsoft.Data.Sqlite;
 
 namespace OblaVo.Core.Storage;
 

@@ -1,10 +1,6 @@
 using System.Data;
 using System.Globalization;
-using System.Linq;
-using System.Security.Cryptography;
-using System.Text.Json;
 using OblaVo.Core.Models;
-using Microsoft.Data.Sqlite;
 
 namespace OblaVo.Core.Storage;
 

@@ -1,6 +1,5 @@
 using OblaVo.Core.Models;
 using OblaVo.Core.Uploads;
-using Microsoft.Data.Sqlite;
 
 namespace OblaVo.Core.Storage;
 

@@ -1,5 +1,4 @@
 using System.Globalization;
-using System.Linq;
 using Microsoft.Data.Sqlite;
 
 namespace OblaVo.Core.Storage;

@@ -1,5 +1,3 @@
-using System;
-
 namespace OblaVo.Core.Uploads;
 
 public static class AutomaticLocalRetentionPolicy

@@ -1,5 +1,3 @@
-using System.Security.Cryptography;
-
 namespace OblaVo.Core.Uploads;
 
 public sealed record UploadDestination

@@ -1,8 +1,4 @@
-using System.Net.Http;
-using System.Runtime.InteropServices;
-using System.Security.Cryptography;
 using System.Text.Json;
-using Microsoft.Data.Sqlite;
 
 namespace OblaVo.Core.Uploads;
 

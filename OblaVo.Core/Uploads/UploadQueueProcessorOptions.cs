@@ -1,12 +1,3 @@
-using OblaVo.Core.Storage;
-using Microsoft.Data.Sqlite;
-using System.Buffers;
-using System.Buffers.Binary;
-using System.Buffers.Text;
-using System.Net.Http.Headers;
-using System.Security.Cryptography;
-using System.Text.Json;
-
 namespace OblaVo.Core.Uploads;
 
 /// <summary>
