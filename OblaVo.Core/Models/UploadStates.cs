@@ -17,11 +17,9 @@ public enum UploadMediaKind
 public enum UploadQueueState
 {
     AwaitingPreparation = 0,
-    Preparing = AwaitingPreparation,
     Pending = 1,
     Uploading = 2,
     Retry = 3,
-    RetryScheduled = Retry,
     Succeeded = 4,
     Failed = 5
 }
@@ -48,7 +46,6 @@ public enum UploadJobState
 public enum UploadDeletionState
 {
     NotRequested = 0,
-    None = NotRequested,
     Pending = 1,
     Deleted = 2,
     Failed = 3

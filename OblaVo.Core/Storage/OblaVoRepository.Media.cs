@@ -155,9 +155,9 @@ public sealed partial class OblaVoRepository
         queue.Parameters.AddWithValue("@id", request.MediaRecordId);
         queue.Parameters.AddWithValue("@succeeded", (int)UploadQueueState.Succeeded);
         queue.Parameters.AddWithValue("@failed", (int)UploadQueueState.Failed);
-        queue.Parameters.AddWithValue("@preparing", (int)UploadQueueState.Preparing);
+        queue.Parameters.AddWithValue("@preparing", (int)UploadQueueState.AwaitingPreparation);
         queue.Parameters.AddWithValue("@pending", (int)UploadQueueState.Pending);
-        queue.Parameters.AddWithValue("@retry", (int)UploadQueueState.RetryScheduled);
+        queue.Parameters.AddWithValue("@retry", (int)UploadQueueState.Retry);
         queue.Parameters.AddWithValue("@deletePending", (int)UploadDeletionState.Pending);
         queue.Parameters.AddWithValue("@deleteFailed", (int)UploadDeletionState.Failed);
         queue.Parameters.AddWithValue("@allowConfirmedPending", allowConfirmedPendingDeletion ? 1 : 0);

@@ -87,8 +87,7 @@ public sealed partial class OblaVoRepository
             """;
             AddVideoParameters(command, video, includeId: true);
 
-            object? result = await command.ExecuteScalarAsync(cancellationToken).ConfigureAwait(false);
-            long id = Convert.ToInt64(result, CultureInfo.InvariantCulture);
+            long id = Convert.ToInt64(await command.ExecuteScalarAsync(cancellationToken).ConfigureAwait(false), CultureInfo.InvariantCulture);
             video.IdProcedimentoVideo = id;
             await transaction.CommitAsync(cancellationToken).ConfigureAwait(false);
             return id;

@@ -44,7 +44,7 @@ ON CONFLICT("IdempotencyKey") DO NOTHING;
                 SqliteValue.Add(insertJob, "@procedureId", request.ProcedureId);
                 insertJob.Parameters.AddWithValue(
                     "@state",
-                    (int)UploadQueueState.AwaitingPreparation);
+                    (int)UploadJobState.AwaitingPreparation);
                 insertJob.Parameters.AddWithValue("@now", FormatUtc(now));
                 await insertJob.ExecuteNonQueryAsync(cancellationToken).ConfigureAwait(false);
             }
@@ -178,7 +178,7 @@ WHERE "Id" = @id AND "State" = @preparing;
             // start the deletion.
             if (request.DeleteAfterConfirmation
                 && item.State == UploadQueueState.Succeeded
-                && item.DeletionState == UploadDeletionState.None)
+                && item.DeletionState == UploadDeletionState.NotRequested)
             {
                 await SetDeletionPendingAsync(
                         connection,
@@ -509,7 +509,7 @@ ORDER BY COALESCE("NextAttemptUtc", "CreatedUtc"), "Id"
 LIMIT @limit;
 """;
                 select.Parameters.AddWithValue("@pending", (int)UploadQueueState.Pending);
-                select.Parameters.AddWithValue("@retry", (int)UploadQueueState.RetryScheduled);
+                select.Parameters.AddWithValue("@retry", (int)UploadQueueState.Retry);
                 select.Parameters.AddWithValue("@now", FormatUtc(now));
                 select.Parameters.AddWithValue("@limit", remainingCapacity);
 
@@ -554,7 +554,7 @@ WHERE "Id" = @id
                 claim.Parameters.AddWithValue("@now", FormatUtc(now));
                 claim.Parameters.AddWithValue("@id", candidate.ItemId);
                 claim.Parameters.AddWithValue("@pending", (int)UploadQueueState.Pending);
-                claim.Parameters.AddWithValue("@retry", (int)UploadQueueState.RetryScheduled);
+                claim.Parameters.AddWithValue("@retry", (int)UploadQueueState.Retry);
 
                 if (await claim.ExecuteNonQueryAsync(cancellationToken).ConfigureAwait(false) == 1)
                 {

@@ -372,14 +372,14 @@ public sealed partial class OblaVoRepository
                     }
                 }
 
-                select = connection.CreateCommand();
+                var update = connection.CreateCommand();
                 int released;
-                await using (select.ConfigureAwait(false))
+                await using (update.ConfigureAwait(false))
                 {
-                    select.Transaction = transaction;
+                    update.Transaction = transaction;
                     // An existing LastError is kept through COALESCE. The expiry message is
                     // written only when no earlier error was recorded.
-                    select.CommandText =
+                    update.CommandText =
                         """
                         UPDATE "UploadQueueItem"
                         SET "State" = @retry,
@@ -391,13 +391,13 @@ public sealed partial class OblaVoRepository
                             "UpdatedUtc" = @now
                         WHERE "State" = @uploading AND "LeaseExpiresUtc" <= @now;
                         """;
-                    select.Parameters.AddWithValue("@retry", (int)UploadQueueState.Retry);
-                    select.Parameters.AddWithValue("@now", FormatUtc(now));
-                    select.Parameters.AddWithValue(
+                    update.Parameters.AddWithValue("@retry", (int)UploadQueueState.Retry);
+                    update.Parameters.AddWithValue("@now", FormatUtc(now));
+                    update.Parameters.AddWithValue(
                         "@expiredMessage",
                         "Envio interrompido; lease expirado e item devolvido à fila.");
-                    select.Parameters.AddWithValue("@uploading", (int)UploadQueueState.Uploading);
-                    released = await select.ExecuteNonQueryAsync(cancellationToken).ConfigureAwait(false);
+                    update.Parameters.AddWithValue("@uploading", (int)UploadQueueState.Uploading);
+                    released = await update.ExecuteNonQueryAsync(cancellationToken).ConfigureAwait(false);
                 }
 
                 // Each job is refreshed once, because DISTINCT removes duplicates even when a job
@@ -491,14 +491,14 @@ public sealed partial class OblaVoRepository
                     }
                 }
 
-                select = connection.CreateCommand();
+                var update = connection.CreateCommand();
                 int rescheduled;
-                await using (select.ConfigureAwait(false))
+                await using (update.ConfigureAwait(false))
                 {
-                    select.Transaction = transaction;
+                    update.Transaction = transaction;
                     // This UPDATE does not change LastError, so the rescheduled item keeps the
                     // error that made it recoverable.
-                    select.CommandText =
+                    update.CommandText =
                         """
                         UPDATE "UploadQueueItem"
                         SET "State" = @retry,
@@ -525,13 +525,13 @@ public sealed partial class OblaVoRepository
                               @ftpPathOrPermissionDenied
                           );
                         """;
-                    AddRecoverableFailureParameters(select);
-                    select.Parameters.AddWithValue("@retry", (int)UploadQueueState.Retry);
-                    select.Parameters.AddWithValue("@failed", (int)UploadQueueState.Failed);
-                    select.Parameters.AddWithValue("@now", FormatUtc(now));
+                    AddRecoverableFailureParameters(update);
+                    update.Parameters.AddWithValue("@retry", (int)UploadQueueState.Retry);
+                    update.Parameters.AddWithValue("@failed", (int)UploadQueueState.Failed);
+                    update.Parameters.AddWithValue("@now", FormatUtc(now));
                     // The returned count can be zero. In that case the job list is empty and
                     // nothing is refreshed.
-                    rescheduled = await select.ExecuteNonQueryAsync(cancellationToken).ConfigureAwait(false);
+                    rescheduled = await update.ExecuteNonQueryAsync(cancellationToken).ConfigureAwait(false);
                 }
 
                 foreach (var jobId in jobIds)

@@ -322,8 +322,8 @@ public sealed partial class OblaVoRepository
             throw new InvalidOperationException("As mídias do procedimento mudaram. Atualize a lista e confirme novamente.");
         // A queue item blocks deletion while it is active or leased, or while an automatic
         // deletion is pending or failed that is not a verified pending manual deletion for a
-        // still-live media row. In unconfigured mode, unleased items in Preparing, Pending,
-        // RetryScheduled or Failed with no deletion pending are tolerated, since deletion discards
+        // still-live media row. In unconfigured mode, unleased items in AwaitingPreparation,
+        // Pending, Retry or Failed with no deletion pending are tolerated, since deletion discards
         // them.
         command.CommandText = """
             SELECT COUNT(*) FROM UploadQueueItem WHERE ProcedureId=@id
@@ -356,9 +356,9 @@ public sealed partial class OblaVoRepository
             """;
         command.Parameters.AddWithValue("@succeeded", (int)UploadQueueState.Succeeded);
         command.Parameters.AddWithValue("@failed", (int)UploadQueueState.Failed);
-        command.Parameters.AddWithValue("@preparing", (int)UploadQueueState.Preparing);
+        command.Parameters.AddWithValue("@preparing", (int)UploadQueueState.AwaitingPreparation);
         command.Parameters.AddWithValue("@pending", (int)UploadQueueState.Pending);
-        command.Parameters.AddWithValue("@retry", (int)UploadQueueState.RetryScheduled);
+        command.Parameters.AddWithValue("@retry", (int)UploadQueueState.Retry);
         command.Parameters.AddWithValue("@pendingDeletion", (int)UploadDeletionState.Pending);
         command.Parameters.AddWithValue("@failedDeletion", (int)UploadDeletionState.Failed);
         command.Parameters.AddWithValue("@image", (int)UploadMediaKind.Image);
@@ -391,9 +391,9 @@ public sealed partial class OblaVoRepository
         deleteItems.Parameters.AddWithValue("@procedure", request.ProcedureId);
         deleteItems.Parameters.AddWithValue("@kind", (int)request.MediaKind);
         deleteItems.Parameters.AddWithValue("@id", request.MediaRecordId);
-        deleteItems.Parameters.AddWithValue("@preparing", (int)UploadQueueState.Preparing);
+        deleteItems.Parameters.AddWithValue("@preparing", (int)UploadQueueState.AwaitingPreparation);
         deleteItems.Parameters.AddWithValue("@pending", (int)UploadQueueState.Pending);
-        deleteItems.Parameters.AddWithValue("@retry", (int)UploadQueueState.RetryScheduled);
+        deleteItems.Parameters.AddWithValue("@retry", (int)UploadQueueState.Retry);
         deleteItems.Parameters.AddWithValue("@failed", (int)UploadQueueState.Failed);
         deleteItems.Parameters.AddWithValue("@deletePending", (int)UploadDeletionState.Pending);
         deleteItems.Parameters.AddWithValue("@deleteFailed", (int)UploadDeletionState.Failed);

@@ -711,9 +711,8 @@ CREATE TABLE IF NOT EXISTS "SchemaVersion" (
     {
         await using var command = connection.CreateCommand();
         command.CommandText = "PRAGMA user_version;";
-        var value = await command.ExecuteScalarAsync(cancellationToken).ConfigureAwait(false);
         // An empty or new database returns 0 here.
-        return Convert.ToInt32(value, System.Globalization.CultureInfo.InvariantCulture);
+        return Convert.ToInt32(await command.ExecuteScalarAsync(cancellationToken).ConfigureAwait(false), CultureInfo.InvariantCulture);
     }
 
 
