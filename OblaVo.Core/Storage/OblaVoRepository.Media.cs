@@ -178,7 +178,7 @@ public sealed partial class OblaVoRepository
         // too.
         if (!new[] { ".jpg", ".png", ".bmp", ".gif", ".tif", ".mp4", ".mov", ".m4v", ".mkv", ".avi", ".wmv", ".jpeg", ".tiff", ".webp" }.Contains(Path.GetExtension(full).ToLowerInvariant())
             || Path.GetFileName(full).Contains(".partial", StringComparison.OrdinalIgnoreCase)
-            || full.Contains($"\\.OblaVo-Recovery\\", StringComparison.OrdinalIgnoreCase)
+            || full.Contains("\\.OblaVo-Recovery\\", StringComparison.OrdinalIgnoreCase)
             || !File.Exists(full)
             || new DriveInfo(Path.GetPathRoot(full)!).DriveType == DriveType.Network)
             throw new InvalidOperationException("Somente uma mídia local finalizada e existente pode ser movida para Recuperação.");
