@@ -129,7 +129,7 @@ public sealed class LaudoServiceMac
     {
         try
         {
-            foreach (var exame in await _repositorio.QueryProceduresAsync((ProcedureQuery?)null, cancellationToken).ConfigureAwait(false))
+            foreach (var exame in await _repositorio.QueryProceduresAsync(null, cancellationToken).ConfigureAwait(false))
             {
                 return exame;
             }

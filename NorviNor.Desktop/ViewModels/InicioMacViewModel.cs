@@ -70,7 +70,7 @@ public sealed class InicioMacViewModel : INotifyPropertyChanged
 
         // A null query asks for everything, and element 0 is treated as the latest exam; this
         // relies on the repository returning newest first.
-        var ultimo = await _repositorio.QueryProceduresAsync((ProcedureQuery?)null, cancellationToken);
+        var ultimo = await _repositorio.QueryProceduresAsync(null, cancellationToken);
         UltimoExame = ultimo.Count == 0
             ? "Nenhum exame no acervo deste computador ainda."
             : "Ultimo exame do acervo: " + ultimo[0].IdProcedimento + " — " + (ultimo[0].Nome ?? "sem nome") + " (" + (ultimo[0].Data ?? "sem data") + ")";

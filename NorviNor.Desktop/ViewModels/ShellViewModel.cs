@@ -49,7 +49,7 @@ namespace NorviNor.Desktop.ViewModels
         private string _acervo = "Lendo o acervo local...";
         private string _capturaMidia = "Nenhuma foto nem video gravado nesta sessao.";
 
-        public ObservableCollection<NorviNor.Desktop.Models.TelaDoPorte> Telas { get; }
+        public ObservableCollection<TelaDoPorte> Telas { get; }
         public TelaDoPorte Selecionada
         {
             get { return _selecionada; }
@@ -88,11 +88,11 @@ namespace NorviNor.Desktop.ViewModels
             {
                 // The fourth count takes every Situacao that is not one of the three known values,
                 // so the four numbers always add up to Telas.Count.
-                return Telas.Count(delegate (NorviNor.Desktop.Models.TelaDoPorte tela) { return tela.Situacao == "nucleo"; }).ToString()
+                return Telas.Count(tela => tela.Situacao == "nucleo").ToString()
                     + " tela(s) com nucleo reaproveitado, "
-                    + Telas.Count(delegate (NorviNor.Desktop.Models.TelaDoPorte tela) { return tela.Situacao == "andamento"; }).ToString() + " em andamento, "
-                    + Telas.Count(delegate (NorviNor.Desktop.Models.TelaDoPorte tela) { return tela.Situacao == "macos"; }).ToString() + " dependem de macOS e "
-                    + Telas.Count(delegate (NorviNor.Desktop.Models.TelaDoPorte tela) { return tela.Situacao != "nucleo" && tela.Situacao != "andamento" && tela.Situacao != "macos"; }).ToString() + " a fazer.";
+                    + Telas.Count(tela => tela.Situacao == "andamento").ToString() + " em andamento, "
+                    + Telas.Count(tela => tela.Situacao == "macos").ToString() + " dependem de macOS e "
+                    + Telas.Count(tela => tela.Situacao != "nucleo" && tela.Situacao != "andamento" && tela.Situacao != "macos").ToString() + " a fazer.";
             }
         }
 
@@ -154,11 +154,11 @@ namespace NorviNor.Desktop.ViewModels
             Agenda.AoAvisarWhatsApp = AvisarAgendamentoPeloWhatsAppAsync;
             WhatsApp = new WhatsAppMacViewModel(whatsAppService, _caminhosMac);
             Editor = new EditorMacViewModel(_caminhosMac);
-            Editor.AoAbrirCaptura = delegate
+            Editor.AoAbrirCaptura = () =>
             {
                 // First() throws if no screen has the key "captura", so this key must stay in step
                 // with the Telas list.
-                Selecionada = Telas.First(delegate (TelaDoPorte tela) { return tela.Chave == "captura"; });
+                Selecionada = Telas.First(tela => tela.Chave == "captura");
             };
             Nuvem = new NuvemMacViewModel(_caminhosMac);
             Auditoria = new AuditoriaMacViewModel(_caminhosMac);
@@ -293,16 +293,15 @@ namespace NorviNor.Desktop.ViewModels
 
         public async Task DitarAsync(CancellationToken cancellationToken = default)
         {
-            int informado;
             // Any whole number is clamped to 2..120 seconds, and non-numeric text falls back to
             // 10. Examples: "500" gives 120, "1" gives 2, "abc" gives 10.
-            int segundos = int.TryParse((DitadoSegundos ?? string.Empty).Trim(), out informado) ? Math.Clamp(informado, 2, 120) : 10;
+            int segundos = int.TryParse((DitadoSegundos ?? string.Empty).Trim(), out int informado) ? Math.Clamp(informado, 2, 120) : 10;
             DitadoStatus = "Gravando " + segundos.ToString() + " segundos de audio...";
             var resultado = await _ditado.DitarAsync(segundos, "pt", DadosDoAplicativo.Resolver().TempDirectory, cancellationToken).ConfigureAwait(true);
-            DitadoStatus = resultado.Item2;
-            // The transcript replaces DitadoTexto only when the first tuple item reports success.
-            // After a failure, the earlier text stays available for insertion.
-            if (resultado.Item1) { DitadoTexto = resultado.Item3; }
+            DitadoStatus = resultado.Mensagem;
+            // The transcript replaces DitadoTexto only when the dictation reports success. After a
+            // failure, the earlier text stays available for insertion.
+            if (resultado.Ok) { DitadoTexto = resultado.Texto; }
             OnPropertyChanged("DitadoStatus");
         }
 
@@ -478,9 +477,9 @@ namespace NorviNor.Desktop.ViewModels
                 // the same second produce the same path.
                 string destino = Path.Combine(caminhos.GetProcedureDirectory(id), "anotada-" + DateTime.Now.ToString("yyyyMMdd-HHmmss", CultureInfo.InvariantCulture) + ".png");
                 var resultado = await AnotacaoDeImagemMac.ComporAsync(ImagemSelecionada.Nome, Tracos, destino, cancellationToken).ConfigureAwait(true);
-                if (!resultado.Item1)
+                if (!resultado.Sucesso)
                 {
-                    AnotacaoStatus = resultado.Item2;
+                    AnotacaoStatus = resultado.Mensagem;
                     return;
                 }
                 OblaVoRepository repositorio = new OblaVoRepository(new OblaVoDatabase(caminhos));
@@ -488,7 +487,7 @@ namespace NorviNor.Desktop.ViewModels
                 {
                     IdProcedimento = id,
                     CRM = ImagemSelecionada.CRM,
-                    Nome = resultado.Item3,
+                    Nome = resultado.Caminho,
                     Data = DateTime.Now.ToString("dd/MM/yyyy HH:mm:ss", CultureInfo.GetCultureInfo("pt-BR")),
                     Deletado = 0,
                     Upload = 0,
@@ -502,7 +501,7 @@ namespace NorviNor.Desktop.ViewModels
                 await repositorio.InitializeAsync(cancellationToken).ConfigureAwait(true);
                 long registro = await repositorio.CreateImageAsync(nova, cancellationToken).ConfigureAwait(true);
                 AnotacaoStatus = registro > 0
-                    ? "Imagem anotada gravada no exame " + id.ToString() + " (registro " + registro.ToString() + "): " + resultado.Item2
+                    ? "Imagem anotada gravada no exame " + id.ToString() + " (registro " + registro.ToString() + "): " + resultado.Mensagem
                     : "O banco nao devolveu o registro da imagem anotada.";
                 // The gallery is reloaded only after a confirmed insert, so the new image shows up
                 // in the list.
@@ -704,9 +703,9 @@ namespace NorviNor.Desktop.ViewModels
                 await repositorio.InitializeAsync(cancellationToken).ConfigureAwait(true);
                 IReadOnlyList<ProcedimentoImagem> todas = await repositorio.GetImagesAsync(idProcedimento, false, cancellationToken).ConfigureAwait(true);
                 IEnumerable<ProcedimentoImagem> paraImprimir = todas
-                    .Where(delegate (ProcedimentoImagem item) { return item.Imprimir.GetValueOrDefault() != 0 && item.Deletado.GetValueOrDefault() == 0; })
-                    .OrderBy(delegate (ProcedimentoImagem item) { return item.OrdemImpressao.GetValueOrDefault(long.MaxValue); })
-                    .ThenBy(delegate (ProcedimentoImagem item) { return item.IdProcedimentoImagem; });
+                    .Where(item => item.Imprimir.GetValueOrDefault() != 0 && item.Deletado.GetValueOrDefault() == 0)
+                    .OrderBy(item => item.OrdemImpressao.GetValueOrDefault(long.MaxValue))
+                    .ThenBy(item => item.IdProcedimentoImagem);
                 foreach (ProcedimentoImagem imagem in paraImprimir)
                 {
                     // Printable rows without a file name are skipped rather than passed to the
@@ -746,9 +745,9 @@ namespace NorviNor.Desktop.ViewModels
                 {
                     IReadOnlyList<LaudoDocumentoMac.ImagemDoLaudo> imagens = await CarregarImagensDoLaudoAsync(Laudo.IdProcedimento, cancellationToken).ConfigureAwait(true);
                     var resultado = await LaudoDocumentoMac.GerarPdfComImagensAsync(linhas, imagens, caminho, cancellationToken).ConfigureAwait(true);
-                    LaudoStatus = resultado.Item2 + " Arquivo: " + caminho;
+                    LaudoStatus = resultado.Mensagem + " Arquivo: " + caminho;
                     // An audit entry is written only for PDF output. The Word branch writes none.
-                    await RegistrarAuditoriaAsync("laudo", "pdf_gerado", resultado.Item2, Laudo.IdProcedimento, null).ConfigureAwait(true);
+                    await RegistrarAuditoriaAsync("laudo", "pdf_gerado", resultado.Mensagem, Laudo.IdProcedimento, null).ConfigureAwait(true);
                     return caminho;
                 }
                 await LaudoDocumentoMac.GerarWordAsync(linhas, caminho, cancellationToken).ConfigureAwait(true);
@@ -885,7 +884,7 @@ namespace NorviNor.Desktop.ViewModels
             NovoProcedimento.Aplicar(compromisso.Paciente, compromisso.Tipo, compromisso.Convenio, compromisso.Profissional, compromisso.Telefone,
                 compromisso.Quando.ToString("dd/MM/yyyy HH:mm", CultureInfo.GetCultureInfo("pt-BR")));
             // First() throws if no screen key starts with "novo".
-            Selecionada = Telas.First(delegate (TelaDoPorte tela) { return tela.Chave.StartsWith("novo", StringComparison.Ordinal); });
+            Selecionada = Telas.First(tela => tela.Chave.StartsWith("novo", StringComparison.Ordinal));
         }
 
         public async Task AvisarAgendamentoPeloWhatsAppAsync(CompromissoMac compromisso)
@@ -895,7 +894,7 @@ namespace NorviNor.Desktop.ViewModels
             // The notice is queued before the screen switches, so the WhatsApp screen loads with
             // the new message already in its outbox.
             await WhatsApp.EnfileirarAsync(default(CancellationToken)).ConfigureAwait(true);
-            Selecionada = Telas.First(delegate (TelaDoPorte tela) { return tela.Chave == "whatsapp"; });
+            Selecionada = Telas.First(tela => tela.Chave == "whatsapp");
         }
 
         /// <summary>
@@ -975,7 +974,7 @@ namespace NorviNor.Desktop.ViewModels
                 // write time.
                 await GerarPdfDoLaudoAsync(cancellationToken).ConfigureAwait(true);
                 string maisRecente = Directory.EnumerateFiles(pasta, prefixo + "*.pdf")
-                    .OrderByDescending(delegate (string arquivo) { return File.GetLastWriteTimeUtc(arquivo); })
+                    .OrderByDescending(arquivo => File.GetLastWriteTimeUtc(arquivo))
                     .FirstOrDefault();
                 if (maisRecente != null) { caminho = maisRecente; }
             }
