@@ -1011,7 +1011,7 @@ namespace NorviNor.Desktop.ViewModels
         public event PropertyChangedEventHandler PropertyChanged;
         private void OnPropertyChanged([System.Runtime.CompilerServices.CallerMemberName] string nome = null)
         {
-            if (PropertyChanged != null) { PropertyChanged(this, new PropertyChangedEventArgs(nome)); }
+            PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nome));
         }
 
     }

@@ -7,7 +7,7 @@ using Avalonia.Media.Immutable;
 
 namespace NorviNor.Desktop
 {
-    public partial class MainWindow : Avalonia.Controls.Window
+    public partial class MainWindow : Window
     {
         /// <summary>
         /// Colors are packed as ARGB in one uint, so the leading FF keeps the brush fully opaque.
