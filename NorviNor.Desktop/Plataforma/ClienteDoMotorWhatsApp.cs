@@ -1,7 +1,5 @@
-using System.IO;
 using System.Net;
 using System.Net.Http.Headers;
-using System.Net.Http.Json;
 using System.Text.Json;
 
 namespace NorviNor.Desktop.Plataforma;

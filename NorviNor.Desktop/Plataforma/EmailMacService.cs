@@ -1,5 +1,4 @@
 using System.Globalization;
-using System.IO;
 using System.Net;
 using System.Net.Mail;
 using System.Net.Sockets;

@@ -1,5 +1,3 @@
-using Microsoft.Data.Sqlite;
-
 namespace NorviNor.Desktop.Plataforma;
 
 /// <summary>Um evento gravado na auditoria do OblaVo.</summary>

@@ -1,6 +1,4 @@
-using System.Data.Common;
 using System.Globalization;
-using System.IO;
 using System.Text.Json;
 using OblaVo.Core.Settings;
 using OblaVo.Core.Storage;

@@ -1,7 +1,3 @@
-using OblaVo.Core.Models;
-using OblaVo.Core.Storage;
-using Microsoft.Data.Sqlite;
-
 namespace NorviNor.Desktop.Plataforma;
 
 public sealed class LaudoMac

@@ -1,10 +1,5 @@
-using System;
-using System.IO;
-using System.Threading;
-using System.Threading.Tasks;
 using OblaVo.Core.Models;
 using OblaVo.Core.Storage;
-using Microsoft.Data.Sqlite;
 using SqlException = Microsoft.Data.Sqlite.SqliteException;
 
 namespace NorviNor.Desktop.Plataforma;

@@ -1,7 +1,5 @@
 using System.Globalization;
-using System.IO;
 using System.Text;
-using System.Text.Json;
 using System.Text.RegularExpressions;
 using OblaVo.Core.Models;
 using OblaVo.Core.Storage;

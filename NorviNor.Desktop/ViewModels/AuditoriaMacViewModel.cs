@@ -1,8 +1,5 @@
-using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.ComponentModel;
-using System.Threading;
-using System.Threading.Tasks;
 using OblaVo.Core.Storage;
 using NorviNor.Desktop.Plataforma;
 

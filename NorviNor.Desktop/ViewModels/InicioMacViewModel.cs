@@ -1,9 +1,5 @@
-using System;
 using System.ComponentModel;
 using System.Runtime.CompilerServices;
-using System.Threading;
-using System.Threading.Tasks;
-using OblaVo.Core.Models;
 using OblaVo.Core.Storage;
 using NorviNor.Desktop.Plataforma;
 

@@ -1,10 +1,6 @@
-using System;
 using System.ComponentModel;
 using System.Globalization;
-using System.IO;
 using System.Runtime.CompilerServices;
-using System.Threading;
-using System.Threading.Tasks;
 using OblaVo.Core.Models;
 using OblaVo.Core.Storage;
 using Microsoft.Data.Sqlite;
