@@ -45,12 +45,12 @@ public static class LaudoDocumentoMac
             linhas.Add("Telefone: " + (exame.Telefone ?? string.Empty) + "    Nascimento: " + (exame.DataNascimento ?? string.Empty));
             linhas.Add("Exame: " + exame.IdProcedimento.ToString(CultureInfo.InvariantCulture));
         }
-        AdicionarSecao("Indicação", laudo.Indicacao, ref linhas);
-        AdicionarSecao("Técnica", laudo.Tecnica, ref linhas);
-        AdicionarSecao("Achados", laudo.Achados, ref linhas);
-        AdicionarSecao("Conclusão", laudo.Conclusao, ref linhas);
-        AdicionarSecao("Recomendações", laudo.Recomendacoes, ref linhas);
-        AdicionarSecao("Observações", laudo.Observacoes, ref linhas);
+        AdicionarSecao("Indicação", laudo.Indicacao, linhas);
+        AdicionarSecao("Técnica", laudo.Tecnica, linhas);
+        AdicionarSecao("Achados", laudo.Achados, linhas);
+        AdicionarSecao("Conclusão", laudo.Conclusao, linhas);
+        AdicionarSecao("Recomendações", laudo.Recomendacoes, linhas);
+        AdicionarSecao("Observações", laudo.Observacoes, linhas);
         linhas.Add(string.Empty);
         linhas.Add("_______________________________________");
         linhas.Add(string.IsNullOrWhiteSpace(profissional) ? laudo.ProfissionalNome : profissional);
@@ -82,10 +82,10 @@ public static class LaudoDocumentoMac
     {
         var objetos = new List<byte[]>();
         // Catalog and Pages are reserved first, as objects 1 and 2, so each page can point to its
-        // /Parent before that object has content. Both are filled in by definir after the loop.
-        var catalog = reservar(objetos);
-        var paginas = reservar(objetos);
-        var fonte = adicionar(objetos, "<< /Type /Font /Subtype /Type1 /BaseFont /Helvetica /Encoding /WinAnsiEncoding >>");
+        // /Parent before that object has content. Both are filled in by Definir after the loop.
+        var catalog = Reservar(objetos);
+        var paginas = Reservar(objetos);
+        var fonte = Adicionar(objetos, "<< /Type /Font /Subtype /Type1 /BaseFont /Helvetica /Encoding /WinAnsiEncoding >>");
         var ids = new List<int>();
         var pendentes = new List<string>();
         for (var inicio = 0; inicio < linhas.Count; inicio += LinhasPorPagina)
@@ -105,14 +105,14 @@ public static class LaudoDocumentoMac
             texto.Append("ET\n");
             // Latin1 turns each character into one byte. A character outside Latin-1 is written as
             // '?'.
-            var conteudo = adicionarFluxo(objetos, Latin1.GetBytes(texto.ToString()));
+            var conteudo = AdicionarFluxo(objetos, Latin1.GetBytes(texto.ToString()));
             var pagina = "<< /Type /Page /Parent " + paginas + " 0 R /MediaBox [0 0 595 842] " +
                 "/Resources << /Font << /F1 " + fonte + " 0 R >> >> /Contents " + conteudo + " 0 R >>";
-            ids.Add(adicionar(objetos, pagina));
+            ids.Add(Adicionar(objetos, pagina));
             pendentes.Add(pagina);
         }
-        definir(objetos, catalog, "<< /Type /Catalog /Pages " + paginas + " 0 R >>");
-        definir(objetos, paginas, "<< /Type /Pages /Count " + ids.Count + " /Kids [" + string.Join(' ', ids.ConvertAll(id => id + " 0 R")) + "] >>");
+        Definir(objetos, catalog, "<< /Type /Catalog /Pages " + paginas + " 0 R >>");
+        Definir(objetos, paginas, "<< /Type /Pages /Count " + ids.Count + " /Kids [" + string.Join(' ', ids.ConvertAll(id => id + " 0 R")) + "] >>");
         await using var arquivo = new FileStream(caminho, FileMode.Create, FileAccess.Write, FileShare.None);
         // The second header line holds bytes above 127 so that tools treat the file as binary.
         await arquivo.WriteAsync("%PDF-1.4\n%âãÏÓ\n"u8.ToArray(), cancellationToken).ConfigureAwait(false);
@@ -204,9 +204,9 @@ public static class LaudoDocumentoMac
         string caminho, CancellationToken cancellationToken)
     {
         var objetos = new List<byte[]>();
-        var catalog = reservar(objetos);
-        var paginasId = reservar(objetos);
-        var fonte = adicionar(objetos, "<< /Type /Font /Subtype /Type1 /BaseFont /Helvetica /Encoding /WinAnsiEncoding >>");
+        var catalog = Reservar(objetos);
+        var paginasId = Reservar(objetos);
+        var fonte = Adicionar(objetos, "<< /Type /Font /Subtype /Type1 /BaseFont /Helvetica /Encoding /WinAnsiEncoding >>");
         var paginasIds = new List<int>();
         var conteudos = new List<System.Text.StringBuilder>();
         var imagensPorPagina = new List<List<string>>();
@@ -262,7 +262,7 @@ public static class LaudoDocumentoMac
             // Names are numbered across the whole document (Im1, Im2, …), so every name is unique
             // within its page's /XObject dictionary.
             var nome = "Im" + (imagensPdf.Count + 1).ToString(CultureInfo.InvariantCulture);
-            var objeto = adicionarImagem(objetos, imagem.Jpeg, imagem.Largura, imagem.Altura);
+            var objeto = AdicionarImagem(objetos, imagem.Jpeg, imagem.Largura, imagem.Altura);
             imagensPdf.Add(objeto);
             imagensAtuais.Add(nome);
             var x = 50d;
@@ -304,12 +304,12 @@ public static class LaudoDocumentoMac
                 indiceImagem += imagensDaPagina.Count;
             }
             xobjects.Append(" >>");
-            var conteudo = adicionarFluxo(objetos, Latin1.GetBytes(conteudos[paginaIndice].ToString()));
-            paginasIds.Add(adicionar(objetos, "<< /Type /Page /Parent " + paginasId + " 0 R /MediaBox [0 0 595 842] " +
+            var conteudo = AdicionarFluxo(objetos, Latin1.GetBytes(conteudos[paginaIndice].ToString()));
+            paginasIds.Add(Adicionar(objetos, "<< /Type /Page /Parent " + paginasId + " 0 R /MediaBox [0 0 595 842] " +
                 "/Resources " + xobjects + " /Contents " + conteudo + " 0 R >>"));
         }
-        definir(objetos, catalog, "<< /Type /Catalog /Pages " + paginasId + " 0 R >>");
-        definir(objetos, paginasId, "<< /Type /Pages /Count " + paginasIds.Count + " /Kids [" + string.Join(' ', paginasIds.ConvertAll(id => id + " 0 R")) + "] >>");
+        Definir(objetos, catalog, "<< /Type /Catalog /Pages " + paginasId + " 0 R >>");
+        Definir(objetos, paginasId, "<< /Type /Pages /Count " + paginasIds.Count + " /Kids [" + string.Join(' ', paginasIds.ConvertAll(id => id + " 0 R")) + "] >>");
         await EscreverPdfAsync(objetos, catalog, caminho, cancellationToken).ConfigureAwait(false);
     }
 
@@ -317,7 +317,7 @@ public static class LaudoDocumentoMac
     /// Writes the JPEG bytes unchanged, using DCTDecode, into an image XObject. /Length must be the
     /// exact JPEG byte count.
     /// </summary>
-    private static int adicionarImagem(List<byte[]> objetos, byte[] jpeg, int largura, int altura)
+    private static int AdicionarImagem(List<byte[]> objetos, byte[] jpeg, int largura, int altura)
     {
         var cabecalho = new System.Text.StringBuilder()
             .Append("<< /Type /XObject /Subtype /Image /Width ").Append(largura.ToString(CultureInfo.InvariantCulture))
@@ -331,10 +331,10 @@ public static class LaudoDocumentoMac
         System.Buffer.BlockCopy(inicio, 0, completo, 0, inicio.Length);
         System.Buffer.BlockCopy(jpeg, 0, completo, inicio.Length, jpeg.Length);
         System.Buffer.BlockCopy(rodape, 0, completo, inicio.Length + jpeg.Length, rodape.Length);
-        return adicionarBytes(objetos, completo);
+        return AdicionarBytes(objetos, completo);
     }
 
-    private static int adicionarBytes(List<byte[]> objetos, byte[] conteudo) { objetos.Add(conteudo); return objetos.Count; }
+    private static int AdicionarBytes(List<byte[]> objetos, byte[] conteudo) { objetos.Add(conteudo); return objetos.Count; }
 
     // Le largura e altura do quadro JPEG (marcas SOF0..SOF3).
     private static (int Largura, int Altura) LerDimensoesJpeg(byte[] jpeg)
@@ -434,9 +434,9 @@ public static class LaudoDocumentoMac
     /// </summary>
     private static string EscapePdf(string valor) => valor.Replace("\\", "\\\\", StringComparison.Ordinal).Replace("(", "\\(", StringComparison.Ordinal).Replace(")", "\\)", StringComparison.Ordinal);
 
-    private static int reservar(List<byte[]> objetos) { objetos.Add(Array.Empty<byte>()); return objetos.Count; }
-    private static int adicionar(List<byte[]> objetos, string conteudo) { objetos.Add(System.Text.Encoding.ASCII.GetBytes(conteudo)); return objetos.Count; }
-    private static int adicionarFluxo(List<byte[]> objetos, byte[] conteudo)
+    private static int Reservar(List<byte[]> objetos) { objetos.Add(Array.Empty<byte>()); return objetos.Count; }
+    private static int Adicionar(List<byte[]> objetos, string conteudo) { objetos.Add(System.Text.Encoding.ASCII.GetBytes(conteudo)); return objetos.Count; }
+    private static int AdicionarFluxo(List<byte[]> objetos, byte[] conteudo)
     {
         var cabecalho = System.Text.Encoding.ASCII.GetBytes("<< /Length " + conteudo.Length.ToString(CultureInfo.InvariantCulture) + " >>\nstream\n");
         var rodape = System.Text.Encoding.ASCII.GetBytes("\nendstream");
@@ -448,12 +448,12 @@ public static class LaudoDocumentoMac
         return objetos.Count;
     }
     /// <summary>
-    /// Overwrites the placeholder that reservar left in slot numero - 1, because object numbers are
+    /// Overwrites the placeholder that Reservar left in slot numero - 1, because object numbers are
     /// 1-based.
     /// </summary>
-    private static void definir(List<byte[]> objetos, int numero, string conteudo) => objetos[numero - 1] = System.Text.Encoding.ASCII.GetBytes(conteudo);
+    private static void Definir(List<byte[]> objetos, int numero, string conteudo) => objetos[numero - 1] = System.Text.Encoding.ASCII.GetBytes(conteudo);
 
-    private static void AdicionarSecao(string rotulo, string texto, ref List<string> linhas)
+    private static void AdicionarSecao(string rotulo, string texto, List<string> linhas)
     {
         // A blank section adds nothing at all: no heading and no spacer line.
         if (string.IsNullOrWhiteSpace(texto)) return;
@@ -464,18 +464,18 @@ public static class LaudoDocumentoMac
         foreach (var original in texto.Replace("\r\n", "\n", StringComparison.Ordinal).Replace('\r', '\n').Split('\n'))
         {
             if (string.IsNullOrWhiteSpace(original)) { linhas.Add(string.Empty); continue; }
-            var texto2 = original.TrimEnd();
-            while (texto2.Length > CaracteresPorLinha)
+            var restante = original.TrimEnd();
+            while (restante.Length > CaracteresPorLinha)
             {
                 // Cuts at the last space within the first 92 characters, and the remainder loses
                 // its leading spaces. If there is no usable space, the cut is made at exactly 92.
                 // Example: a 100-character word splits into 92 + 8.
-                var corte = texto2.LastIndexOf(' ', Math.Min(CaracteresPorLinha, texto2.Length - 1));
+                var corte = restante.LastIndexOf(' ', Math.Min(CaracteresPorLinha, restante.Length - 1));
                 if (corte <= 0) corte = CaracteresPorLinha;
-                linhas.Add(texto2[..corte]);
-                texto2 = texto2[corte..].TrimStart();
+                linhas.Add(restante[..corte]);
+                restante = restante[corte..].TrimStart();
             }
-            linhas.Add(texto2);
+            linhas.Add(restante);
         }
     }
 }

@@ -15,7 +15,7 @@ namespace NorviNor.Desktop.Plataforma;
 public static class TesteDeServicosMac
 {
     /// <summary>
-    /// This counter is never reset in the code shown, so a second ExecutarAsync in the same process
+    /// This counter is never reset, so a second ExecutarAsync in the same process
     /// starts with the failures of the first. Informar increments it, and so does the outer catch
     /// in TestarCapturaAsync.
     /// </summary>
